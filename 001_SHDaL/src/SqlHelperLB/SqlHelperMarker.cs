@@ -1,0 +1,9 @@
+namespace SqlHelperLB
+{
+    /// <summary>
+    /// This class has no members.
+    /// </summary>
+    public class SqlHelperMarker
+    {
+    }
+}
