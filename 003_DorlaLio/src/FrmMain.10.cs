@@ -5,7 +5,7 @@ using System.IO;
 using System.Windows.Forms;
 using System.Xml;
 using TelsaTec;
-using TelsaNor;
+using TelsaTec;
 
 
 namespace DorlaLio

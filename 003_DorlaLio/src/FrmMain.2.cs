@@ -8,11 +8,10 @@ using System.Threading;
 using System.Windows.Forms;
 using BMS_Upgrade;
 using DevComponents.DotNetBar.Controls;
-using Entities;
+using SH_Entities;
 using TelsaTec;
 using SH_Entities;
-using SH_Entities.EnumObj;
-using DevComponents.DotNetBar;
+using static SH_Entities.EnumObj;
 
 namespace DorlaLio
 {
@@ -379,6 +378,8 @@ namespace DorlaLio
 
                     InitForm();
                     Translate_Ui();
+                    cmbLanguage.Items.AddRange(Translate.TranslateAs_List.ToArray());
+                    cmbLanguage.SelectedItem = Translate.ToolLanguageName;
                     ProgressTimerStart();
 
                     string param1 = ConfigurationManager.AppSettings["Params1"];
@@ -534,6 +535,8 @@ namespace DorlaLio
             cmbInterval.SelectedIndex = 4;
             textBox14.Paint += MyInvokeSet.Panel_Paint;
             cmbBaudRate.SelectedIndex = 3;
+            cmbPort.Items.AddRange(SerialPort.GetPortNames());
+            if (cmbPort.Items.Count > 0) cmbPort.SelectedIndex = 0;
             cmbInterval.SelectedIndex = 0;
             cmbxAddrFrom.SelectedIndex = 0;
             txtVolt.Paint += MyInvokeSet.Panel_Paint;

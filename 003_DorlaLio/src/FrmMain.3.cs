@@ -146,6 +146,8 @@ namespace DorlaLio
                             break;
                         case 0xB2:
                             msg = Translate.GetText(rTurn == 0 ? 551 : 552, null, null);
+                            // Records the written barcode, so IsSnExist refuses it next time.
+                            if (rTurn == 0) new SHDaL.SH_DbHelper(null).AddBmsSn(SerialPort_Info.Message, lblVersion.Text);
                             break;
                         case 0xB3:
                             msg = Translate.GetText(rTurn == 0 ? 551 : 552, null, null);
@@ -797,10 +799,10 @@ namespace DorlaLio
                                 var cmd2Rs485ProtocolIndex = cmd2CanBytes[cmd2CanIndex++];
                                 // If several list entries share an index, the last one wins. If
                                 // none matches, the combo box keeps its current selection.
-                                var item = _interverProtocolList_Can.FindLast(v => v.Index == cmd2CanProtocolIndex);
+                                var item = _interverProtocolList_Can.FindLast(v => v.Id == cmd2CanProtocolIndex);
                                 if (item != null)
                                     MyInvokeSet.SetComboxSelectedObj(CmbxCanProtocol, item ?? new InterverProtocolInfo());
-                                var item2 = _interverProtocolList_Rs485.FindLast(v => v.Index == cmd2Rs485ProtocolIndex);
+                                var item2 = _interverProtocolList_Rs485.FindLast(v => v.Id == cmd2Rs485ProtocolIndex);
                                 if (item2 != null)
                                     MyInvokeSet.SetComboxSelectedObj(CmbxInterver485Protocol, item2 ?? new InterverProtocolInfo());
                                 // The indexes are shown as two-digit hex with an H suffix, so 10

@@ -10,10 +10,7 @@ using System.Timers;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
-using Aspose.Cells;
-using CommonLB;
 using SqlHelperLB;
-using DevComponents.DotNetBar;
 using DevComponents.DotNetBar.Controls;
 
 using NPOI.XSSF.UserModel;
@@ -31,7 +28,7 @@ namespace DorlaLio
         {
             try
             {
-                bool IsOkToWrite = IsMonitoringRunning && md.OperationType == SH_Entities.EnumObj.ModelType.RX &&
+                bool IsOkToWrite = IsMonitoringRunning && md.OperationType == SH_Entities.EnumObj.ReadingType.Monitoring &&
                         SerialPort_Info.RecStatus == SH_Entities.EnumObj.RequestStatus.Reqesting;
                 if (!IsOkToWrite) return;
 
@@ -543,15 +540,19 @@ namespace DorlaLio
                             {
                                 case 0xc:
                                     msg = Translate.GetText(59);
+                                    SetSwitchState(button5, lblMainPvState, false);
                                     break;
                                 case 0xd:
                                     msg = Translate.GetText(59);
+                                    SetSwitchState(button5, lblMainPvState, true);
                                     break;
                                 case 0x06:
                                     msg = Translate.GetText(59);
+                                    SetSwitchState(button11, lblPowerDrawState, true);
                                     break;
                                 case 0x07:
                                     msg = Translate.GetText(59);
+                                    SetSwitchState(button11, lblPowerDrawState, false);
                                     break;
                                 case 0x08:
                                     msg = Translate.GetText(178, "充电限流设置成功");
@@ -561,9 +562,11 @@ namespace DorlaLio
                                     break;
                                 case 0xa:
                                     msg = Translate.GetText(59);
+                                    SetSwitchState(button6, lblBackup1State, true);
                                     break;
                                 case 0xb:
                                     msg = Translate.GetText(59);
+                                    SetSwitchState(button6, lblBackup1State, false);
                                     break;
                             }
                         }
@@ -576,6 +579,7 @@ namespace DorlaLio
                         if (rcvAddr == 0)
                         {
                             byte st = byte.Parse(Encoding.ASCII.GetString(md.FrameData, 13, 2), System.Globalization.NumberStyles.HexNumber);
+                            SetSwitchState(button2, lblDI1State, (st & 0x02) != 0);
                             if ((st & 0x02) == 0x02)
                             {
                                 msg = Translate.GetText(59);
@@ -594,6 +598,7 @@ namespace DorlaLio
                         if (rcvAddr == 0)
                         {
                             byte st = byte.Parse(Encoding.ASCII.GetString(md.FrameData, 13, 2), System.Globalization.NumberStyles.HexNumber);
+                            SetSwitchState(button3, lblDI2State, (st & 0x04) != 0);
                             if ((st & 0x04) == 0x04)
                             {
                                 msg = Translate.GetText(59);
@@ -781,6 +786,21 @@ namespace DorlaLio
                         Translate.GetText(666, "正常", prBar);
                         SetProgressBarXColor(prBar, Color.FromArgb(46, 197, 102));
                         Progress();
+                        // Writes the PC time to the board automatically, up to 3 tries.
+                        if (chkBmsTimeAutoWrite.Checked && Time_AutoWrite_times < 3 && !IsBtnRequesting && !IsHistoryGetting)
+                        {
+                            DateTime time = DateTime.Now;
+                            SH_Entities.FrameInfo fmInfo = new SH_Entities.FrameInfo
+                            {
+                                Reading_Type = SH_Entities.EnumObj.ReadingType.ByBtn,
+                                GetOrSet = SH_Entities.EnumObj.Get_or_Set.Set,
+                                Info_Send = new byte[] { (byte)(time.Year - 2000), (byte)time.Month, (byte)time.Day, (byte)time.Hour, (byte)time.Minute, (byte)time.Second },
+                                Adr = Display_addr,
+                                CID2 = 0xA1,
+                                SendAtTime = time
+                            };
+                            ThreadPool.QueueUserWorkItem(_ => SendCmd_ByBtn(null, fmInfo, false));
+                        }
                     }
                     else if (timeout > 0)
                     {
@@ -835,6 +855,16 @@ namespace DorlaLio
                     Translate.GetText(600, "关", label);
                 }
             }
+        }
+
+
+        /// <summary>
+        /// 开关按钮的状态：Tag 与状态标签
+        /// </summary>
+        private static void SetSwitchState(Button button, Label label, bool isOn)
+        {
+            button.Tag = isOn ? "ON" : "OFF";
+            SetLabelVisible(label, isOn);
         }
 
         #endregion 界面功能
@@ -893,6 +923,29 @@ namespace DorlaLio
             }
             // Defaults To to the same address as From, which polls a single pack.
             cmbxAddrTo.SelectedIndex = 0;
+        }
+
+        private void CmbxAddrTo_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (cmbxAddrTo.SelectedIndex < 0) return;
+            MonitoringAddr_To = byte.Parse(cmbxAddrTo.SelectedItem.ToString());
+            cmbxDisplayAddr.Items.Clear();
+            for (int i = MonitorAddr_From; i <= MonitoringAddr_To; i++)
+            {
+                cmbxDisplayAddr.Items.Add(i.ToString());
+            }
+            cmbxDisplayAddr.SelectedIndex = 0;
+        }
+
+        private void CmbxDisplayAddr_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (cmbxDisplayAddr.SelectedIndex < 0) return;
+            Display_addr = byte.Parse(cmbxDisplayAddr.SelectedItem.ToString());
+        }
+
+        private void ChkIsAutoDisplay_CheckedChanged(object sender, EventArgs e)
+        {
+            IsAutoDisplay = chkIsAutoDisplay.Checked;
         }
         #endregion 监控地址范围选择
     }

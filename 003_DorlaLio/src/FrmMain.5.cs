@@ -6,10 +6,9 @@ using System.IO.Ports;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using DevComponents.DotNetBar;
 using DevComponents.DotNetBar.Controls;
-using Entities;
-using SH_Entities.EnumObj;
+using SH_Entities;
+using static SH_Entities.EnumObj;
 using SH_Entities;
 namespace DorlaLio
 {

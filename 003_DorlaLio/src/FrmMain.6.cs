@@ -1,16 +1,5 @@
-using SH_AccessCommon;
-using SH_AccessInUpper;
-using SH_CommandsLB;
-using SH_CommonLB;
 using SH_Entities;
-using SH_Entities.EntitiesInUpper;
-using SH_Entities.EnumObj;
-using SH_Entities.ICDEntities;
-using SH_SqliteLB;
-using SHSystemCommonLB;
-using SHSystemCommonLB.Class;
-using SHSystemCommonLB.Class.Device_Chart_UserLable;
-using SHSystemCommonLB.Entities;
+using static SH_Entities.EnumObj;
 using System;
 using System.Collections.Generic;
 using System.Drawing.Imaging;

@@ -5,13 +5,8 @@ using System.Text;
 using System.Windows.Forms;
 using System.IO.Ports;
 using System.Threading;
-using DorlaLio.Tools;
 using System.Collections.Concurrent;
-using Aspose.Cells;
-using DevComponents.DotNetBar;
 using SH_Entities;
-using SH_SqlClient;
-using SH_SqlClient.Repository;
 using DevComponents.DotNetBar.Controls;
 using ImageName = SH_Entities.EnumObj.ImageName;
 using ReadingType = SH_Entities.EnumObj.ReadingType;
@@ -238,6 +233,43 @@ namespace DorlaLio
             }
         }
 
+        /// <summary>
+        /// 设置Pack ID
+        /// </summary>
+        private void BtnPackSn_Click(object sender, EventArgs e)
+        {
+            if (IsBtnRequesting) { return; }
+
+            string snCode = txtPackSN.Text;
+            if (snCode == "")
+            {
+                MsgFrmShowAndCloseByThread(ImageName.Warning, Translate.GetText(504), 1900); return;
+            }
+            if (snCode.Length > _packSnLength)
+            {
+                MsgFrmShowAndCloseByThread(ImageName.Warning, Translate.GetText(505), 1900); return;
+            }
+            FrameInfo fmInfo = new FrameInfo()
+            {
+                Reading_Type = ReadingType.ByBtn,
+                GetOrSet = Get_or_Set.Set,
+                Info_Send = Encoding.ASCII.GetBytes(snCode.PadRight(_packSnLength, ' ')),
+                Adr = Display_addr,
+                CID2 = 0xB3
+            };
+            ThreadPool.QueueUserWorkItem(o => SendCmd_ByBtn((Button)sender, fmInfo, true));
+            Thread.Sleep(1);
+        }
+
+        private void BtnBmsSnClear_Click(object sender, EventArgs e)
+        {
+            textBox77.Text = "";
+        }
+
+        private void BtnPkSnClear_Click(object sender, EventArgs e)
+        {
+            txtPackSN.Text = "";
+        }
 
         /// <summary>
         /// 激活

@@ -5,15 +5,13 @@ using System.Text;
 using System.IO;
 using System.Windows.Forms;
 using System.Threading;
-using DevComponents.DotNetBar;
 using System.IO.Compression;
 using System.Data;
-using Entities;
+using SH_Entities;
 using TelsaTec;
 using SqlHelperLB;
-using TelsaNor;
+using TelsaTec;
 using DevComponents.DotNetBar.Controls;
-using DevComponents.Editors;
 using System.Drawing;
 using System.Net.Sockets;
 using NPOI.HSSF.UserModel;
@@ -26,7 +24,6 @@ using System.IO.Ports;
 using System.Data.Common;
 using System.Xml;
 using System.Data.SqlClient;
-using Aspose.Cells;
 using Microsoft.CSharp;
 using System.CodeDom.Compiler;
 
@@ -149,8 +146,8 @@ namespace DorlaLio
                 Thread.Sleep(500);
                 IWorkbook workbook = new HSSFWorkbook();
                 ICellStyle cellStyle1 = workbook.CreateCellStyle();
-                cellStyle1.Alignment = NPOI.SS.UserModel.HorizontalAlignment.LEFT;
-                cellStyle1.VerticalAlignment = VerticalAlignment.CENTER;
+                cellStyle1.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Left;
+                cellStyle1.VerticalAlignment = VerticalAlignment.Center;
                 IFont ifont = workbook.CreateFont();
                 ifont.Boldweight = 700;
                 cellStyle1.SetFont(ifont);
@@ -179,9 +176,9 @@ namespace DorlaLio
                 // rows.
                 sheet.CreateFreezePane(0, 1, 0, 1);
                 var cs = workbook.CreateCellStyle();
-                cs.Alignment = NPOI.SS.UserModel.HorizontalAlignment.LEFT;
-                cs.VerticalAlignment = VerticalAlignment.CENTER;
-                cs.FillBackgroundColor = HSSFColor.RED.index;
+                cs.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Left;
+                cs.VerticalAlignment = VerticalAlignment.Center;
+                cs.FillBackgroundColor = HSSFColor.Red.Index;
 
                 for (int i = 0; i < mDataView.RowCount; i++)
                 {
@@ -195,7 +192,7 @@ namespace DorlaLio
                         cell.CellStyle = cs;
                         // Every value is written as text, so numbers from the grid are saved as
                         // strings rather than numeric cells.
-                        cell.SetCellType(CellType.STRING);
+                        cell.SetCellType(CellType.String);
 
                         string str_value = mDataView.Rows[i].Cells[j].Value?.ToString() ?? "";
                         // In Chinese, columns 7 to 9 get a wider ratio. In DataGridViewAddRow
@@ -253,8 +250,8 @@ namespace DorlaLio
                 Thread.Sleep(500);
                 IWorkbook workbook = new HSSFWorkbook();
                 ICellStyle cellStyle1 = workbook.CreateCellStyle();
-                cellStyle1.VerticalAlignment = VerticalAlignment.CENTER;
-                cellStyle1.Alignment = NPOI.SS.UserModel.HorizontalAlignment.LEFT;
+                cellStyle1.VerticalAlignment = VerticalAlignment.Center;
+                cellStyle1.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Left;
 
                 IFont ifont = workbook.CreateFont();
                 ifont.Boldweight = 700;
@@ -276,9 +273,9 @@ namespace DorlaLio
                 }
                 sheet.CreateFreezePane(0, 1, 0, 1);
                 ICellStyle cs = workbook.CreateCellStyle();
-                cs.Alignment = NPOI.SS.UserModel.HorizontalAlignment.LEFT;
-                cs.VerticalAlignment = VerticalAlignment.CENTER;
-                cs.FillBackgroundColor = HSSFColor.RED.index;
+                cs.Alignment = NPOI.SS.UserModel.HorizontalAlignment.Left;
+                cs.VerticalAlignment = VerticalAlignment.Center;
+                cs.FillBackgroundColor = HSSFColor.Red.Index;
 
                 for (int i = 0; i < mDataView.Items.Count; i++)
                 {
@@ -288,7 +285,7 @@ namespace DorlaLio
                     {
                         var cell = dataRow.CreateCell(j);
                         cell.CellStyle = cs;
-                        cell.SetCellType(CellType.STRING);
+                        cell.SetCellType(CellType.String);
 
 
                         // This assumes every item has at least as many sub-items as there are
@@ -759,7 +756,7 @@ namespace DorlaLio
                     GetOrSet = EnumObj.Get_or_Set.Set,
                     Info_Send = data,
                     Adr = Display_addr,
-                    CID2 = 185
+                    CID2 = 0xA8
                 };
                 ThreadPool.QueueUserWorkItem(_ => SendCmd_ByBtn(((Button)sender), fmInfo, true));
                 Thread.Sleep(1);

@@ -9,13 +9,8 @@ using SqlHelperLB;
 using SH_Entities;
 using System.Drawing.Drawing2D;
 using DevComponents.DotNetBar.Controls;
-using DevComponents.Editors;
-using DevComponents.Editors.Primitives;
-using DevComponents.Tree;
-using DevComponents.Tree.Primitives;
 using System.Data.OleDb;
 using System.Data.SqlClient;
-using DevComponents.DotNetBar;
 
 namespace DorlaLio
 {
@@ -33,7 +28,7 @@ namespace DorlaLio
             fmInfo.Reading_Type = EnumObj.ReadingType.ByBtn;
             fmInfo.GetOrSet = EnumObj.Get_or_Set.Get;
             fmInfo.Info_Send = null;
-            fmInfo.CID2 = 0xba;
+            fmInfo.CID2 = 0xa9;
             fmInfo.Adr = Display_addr;
             ThreadPool.QueueUserWorkItem(_ => this.SendCmd_ByBtn(sender as Button, fmInfo));
             Thread.Sleep(1);
@@ -75,7 +70,7 @@ namespace DorlaLio
                 fmInfo.GetOrSet = EnumObj.Get_or_Set.Set;
                 fmInfo.Info_Send = info_send;
                 fmInfo.Adr = Display_addr;
-                fmInfo.CID2 = 0xbb;
+                fmInfo.CID2 = 0xaa;
                 ThreadPool.QueueUserWorkItem(_ => this.SendCmd_ByBtn(sender as Button, fmInfo));
                 Thread.Sleep(1);
                 #endregion 写结束时间
@@ -96,7 +91,7 @@ namespace DorlaLio
             fmInfo.GetOrSet = EnumObj.Get_or_Set.Get;
             fmInfo.Info_Send = null;
             fmInfo.Adr = Display_addr;
-            fmInfo.CID2 = 0xad;
+            fmInfo.CID2 = 0xab;
             ThreadPool.QueueUserWorkItem(_=>this.SendCmd_ByBtn(sender as Button, fmInfo));
             Thread.Sleep(1);
             #endregion 读结束时间
@@ -106,13 +101,19 @@ namespace DorlaLio
         {
             if (IsBtnRequesting) return;
             #region 写采样间隔
+            if (string.IsNullOrEmpty(comboBox1.SelectedItem?.ToString()))
+            {
+                this.MsgFrmShowAndCloseByThread(EnumObj.ImageName.Warning, Translate.GetText(598, "请选择一个值"));
+                return;
+            }
             byte[] info_send = new byte[1];
+            info_send[0] = Convert.ToByte(comboBox1.SelectedItem);
             FrameInfo fmInfo = new FrameInfo();
             fmInfo.Reading_Type = EnumObj.ReadingType.ByBtn;
             fmInfo.GetOrSet = EnumObj.Get_or_Set.Set;
             fmInfo.Info_Send = info_send;
             fmInfo.Adr = Display_addr;
-            fmInfo.CID2 = 0xb7;
+            fmInfo.CID2 = 0xa6;
             ThreadPool.QueueUserWorkItem(_ => this.SendCmd_ByBtn(sender as Button, fmInfo));
             Thread.Sleep(1);
             #endregion 写采样间隔
@@ -125,9 +126,9 @@ namespace DorlaLio
             FrameInfo fmInfo = new FrameInfo();
             fmInfo.Reading_Type = EnumObj.ReadingType.ByBtn;
             fmInfo.GetOrSet = EnumObj.Get_or_Set.Get;
-            fmInfo.Info_Send = null;
+            fmInfo.Info_Send = new byte[] { 0xE5 };
             fmInfo.Adr = Display_addr;
-            fmInfo.CID2 = 0xad;
+            fmInfo.CID2 = 0xee;
             ThreadPool.QueueUserWorkItem(_ => this.SendCmd_ByBtn(sender as Button, fmInfo));
             Thread.Sleep(1);
             #endregion 读采样间隔
@@ -431,6 +432,56 @@ namespace DorlaLio
             }
 
             ThreadPool.QueueUserWorkItem(_ => this.ControlerSendCmd(0x88, Display_addr, data));
+            Thread.Sleep(1);
+        }
+
+        private void CmbLanguage_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            string name = cmbLanguage.SelectedItem?.ToString() ?? "";
+            if (name != "" && name != Translate.ToolLanguageName) TranslateTo(name);
+        }
+
+        private void ChkShowCmd_CheckedChanged(object sender, EventArgs e)
+        {
+            IsShowCmd = chkShowCmd.Checked;
+        }
+
+        /// <summary>
+        /// 读取变频器协议
+        /// </summary>
+        private void BtnInterverProtocolGet_Click(object sender, EventArgs e)
+        {
+            if (IsBtnRequesting) return;
+            FrameInfo fmInfo = new FrameInfo();
+            fmInfo.Reading_Type = EnumObj.ReadingType.ByBtn;
+            fmInfo.GetOrSet = EnumObj.Get_or_Set.Get;
+            fmInfo.Adr = Display_addr;
+            fmInfo.CID2 = 0xf0;
+            ThreadPool.QueueUserWorkItem(_ => this.SendCmd_ByBtn(sender as Button, fmInfo));
+            Thread.Sleep(1);
+        }
+
+        /// <summary>
+        /// 设置变频器协议
+        /// </summary>
+        private void BtnInterverProtocolSet_Click(object sender, EventArgs e)
+        {
+            if (IsBtnRequesting) return;
+            // The first item of each list is the empty default.
+            if (CmbxCanProtocol.SelectedIndex < 1 || CmbxInterver485Protocol.SelectedIndex < 1)
+            {
+                this.MsgFrmShowAndCloseByThread(EnumObj.ImageName.Warning, Translate.GetText(598, "请选择一个值"));
+                return;
+            }
+            var can = (TelsaTec.InterverProtocolInfo)CmbxCanProtocol.SelectedItem;
+            var rs485 = (TelsaTec.InterverProtocolInfo)CmbxInterver485Protocol.SelectedItem;
+            FrameInfo fmInfo = new FrameInfo();
+            fmInfo.Reading_Type = EnumObj.ReadingType.ByBtn;
+            fmInfo.GetOrSet = EnumObj.Get_or_Set.Set;
+            fmInfo.Info_Send = new byte[] { (byte)can.Id, (byte)rs485.Id };
+            fmInfo.Adr = Display_addr;
+            fmInfo.CID2 = 0xef;
+            ThreadPool.QueueUserWorkItem(_ => this.SendCmd_ByBtn(sender as Button, fmInfo));
             Thread.Sleep(1);
         }
 

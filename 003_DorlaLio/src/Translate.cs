@@ -10,7 +10,7 @@ using System.Windows.Forms;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using DorlaLio;
-using TelsaNor;
+using TelsaTec;
 
 // ReSharper disable once CheckNamespace
 namespace DorlaLio

@@ -1,0 +1,33 @@
+#!/usr/bin/env bash
+# Starts the program with the stand-ins of stubs/: builds what is missing or stale, puts the BMS
+# board stand-in on a pseudo-terminal pair (/dev/ttyUSB0), runs DorlaLio.exe under SerialEventHost
+# on the current DISPLAY, and stops the board when the program ends.
+# Usage: scripts/start.sh [RS232]
+set -euo pipefail
+ROOT=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
+MODE=${1:-}
+[ -z "$MODE" ] || [ "$MODE" = RS232 ] || { echo "usage: $0 [RS232]" >&2; exit 2; }
+[ -n "${DISPLAY:-}" ] || { echo "start.sh: no DISPLAY (e.g. Xvfb :99 & export DISPLAY=:99)" >&2; exit 2; }
+
+OUT=$ROOT/003_DorlaLio/bin/Debug/net48
+HOST=$ROOT/stubs/SerialEventHost/bin/Debug/net48/SerialEventHost.exe
+
+# build PROJECT OUTPUT SOURCE_DIRS...: dotnet build when OUTPUT is missing or older than a source.
+build() {
+    local proj=$1 out=$2
+    shift 2
+    if [ ! -f "$out" ] || [ -n "$(find "$@" -newer "$out" \( -name '*.cs' -o -name '*.csproj' -o -name '*.config' \) -not -path '*/obj/*' -not -path '*/bin/*' 2>/dev/null | head -1)" ]; then
+        dotnet build "$proj" -nologo -v q
+    fi
+}
+build "$ROOT/003_DorlaLio/DorlaLio.csproj" "$OUT/DorlaLio.exe" "$ROOT/001_SHDaL" "$ROOT/002_TelsaTec" "$ROOT/003_DorlaLio" "$ROOT/stubs/DevComponents"
+build "$ROOT/stubs/BmsDevice/BmsDevice.csproj" "$ROOT/stubs/BmsDevice/bin/Debug/net48/BmsDevice.exe" "$ROOT/stubs/BmsDevice"
+build "$ROOT/stubs/SerialEventHost/SerialEventHost.csproj" "$HOST" "$ROOT/stubs/SerialEventHost"
+NATIVE=$("$ROOT/scripts/device.sh" native)
+
+trap '"$ROOT/scripts/device.sh" stop' EXIT
+"$ROOT/scripts/device.sh" start $MODE
+
+cd "$OUT"
+MONO_IOMAP=all LD_PRELOAD="$NATIVE/libptymodem.so" LD_LIBRARY_PATH="$NATIVE${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" \
+    mono "$HOST" DorlaLio.exe $MODE
