@@ -47,7 +47,9 @@ pair() {
 }
 
 start() {
-    [ -f "$DEVICE_EXE" ] || dotnet build "$ROOT/stubs/BmsDevice/BmsDevice.csproj" -nologo -v q >&2
+    if [ ! -f "$DEVICE_EXE" ]; then
+        log=$(dotnet build "$ROOT/stubs/BmsDevice/BmsDevice.csproj" -nologo -v q 2>&1) || { echo "$log" >&2; return 1; }
+    fi
     pair
     mono "$DEVICE_EXE" "$RUN/bms-device" "$@" 2>"$RUN/device.log" &
     echo $! >"$RUN/device.pid"

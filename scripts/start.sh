@@ -2,7 +2,7 @@
 # Starts the program with the stand-ins of stubs/: builds what is missing or stale, puts the BMS
 # board stand-in on a pseudo-terminal pair (/dev/ttyUSB0), runs DorlaLio.exe under SerialEventHost
 # on the current DISPLAY, and stops the board when the program ends.
-# Usage: scripts/start.sh [RS232]
+# Usage: scripts/start.sh [RS232]   (BMS_DEVICE_ARGS, e.g. "-v" or "--addr 2", go to the board)
 set -euo pipefail
 ROOT=$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)
 MODE=${1:-}
@@ -16,8 +16,9 @@ HOST=$ROOT/stubs/SerialEventHost/bin/Debug/net48/SerialEventHost.exe
 build() {
     local proj=$1 out=$2
     shift 2
-    if [ ! -f "$out" ] || [ -n "$(find "$@" -newer "$out" \( -name '*.cs' -o -name '*.csproj' -o -name '*.config' \) -not -path '*/obj/*' -not -path '*/bin/*' 2>/dev/null | head -1)" ]; then
-        dotnet build "$proj" -nologo -v q
+    if [ ! -f "$out" ] || [ -n "$(find "$@" -type f -newer "$out" -not -path '*/obj/*' -not -path '*/bin/*' 2>/dev/null | head -1)" ]; then
+        local log
+        log=$(dotnet build "$proj" -nologo -v q 2>&1) || { echo "$log" >&2; return 1; }
     fi
 }
 build "$ROOT/003_DorlaLio/DorlaLio.csproj" "$OUT/DorlaLio.exe" "$ROOT/001_SHDaL" "$ROOT/002_TelsaTec" "$ROOT/003_DorlaLio" "$ROOT/stubs/DevComponents"
@@ -26,7 +27,8 @@ build "$ROOT/stubs/SerialEventHost/SerialEventHost.csproj" "$HOST" "$ROOT/stubs/
 NATIVE=$("$ROOT/scripts/device.sh" native)
 
 trap '"$ROOT/scripts/device.sh" stop' EXIT
-"$ROOT/scripts/device.sh" start $MODE
+trap 'exit 130' INT TERM
+"$ROOT/scripts/device.sh" start $MODE ${BMS_DEVICE_ARGS:-}
 
 cd "$OUT"
 MONO_IOMAP=all LD_PRELOAD="$NATIVE/libptymodem.so" LD_LIBRARY_PATH="$NATIVE${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" \

@@ -15,7 +15,7 @@ namespace BmsDevice
 
         public byte Address { get; set; }
         public bool Rs232 { get; set; }
-        public string Version = "DL16S-BMS-V1.0.3";
+        public string Version = "SIM16S-BMS-V1.0.3";
         public string ProtocolVersion = "01";
         public string BmsSn, PackSn;
 
@@ -36,7 +36,7 @@ namespace BmsDevice
         public TimeSpan ClockOffset;
         public byte[] StartTime, EndTime;
         public byte Interval = 10, StoreOn = 1;     // history interval (minutes)
-        public byte CanProtocol = 1, Rs485Protocol = 1;
+        public byte CanProtocol = 1, Rs485Protocol = 0x11;   // inverter protocol indexes (Pylon)
         public ushort StartCurrent = 300, BatteryNo;
         public byte Relays, DiState, Mains, ChargeLimit = 0x08, IntermittentThreshold, PowerOnSetting;
         public bool TestMode;

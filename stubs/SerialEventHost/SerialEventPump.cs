@@ -1,7 +1,6 @@
 // Stand-in for the Windows serial driver's event thread: Mono's SerialPort never raises
 // DataReceived, so this pump raises it for every open SerialPort of the open forms while bytes wait.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Reflection;
@@ -17,9 +16,10 @@ namespace SerialEventHost
                 null, new[] { typeof(SerialDataReceivedEventArgs) }, null);
         static readonly object CharsArgs = Activator.CreateInstance(typeof(SerialDataReceivedEventArgs),
             BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { SerialData.Chars }, null);
-        static readonly ConcurrentDictionary<SerialPort, bool> Busy = new ConcurrentDictionary<SerialPort, bool>();
         static Thread _thread;
         static volatile bool _running;
+        static List<SerialPort> _ports = new List<SerialPort>();
+        static DateTime _scanned = DateTime.MinValue;
 
         /// <summary>Starts the background pump (idempotent); it looks for waiting bytes every periodMs.</summary>
         public static void Start(int periodMs = 5)
@@ -39,18 +39,19 @@ namespace SerialEventHost
 
         public static void Stop() => _running = false;
 
-        /// <summary>Raises DataReceived once for each open port that has bytes waiting and no handler running.</summary>
+        /// <summary>Raises DataReceived once for each open port that has bytes waiting.</summary>
+        /// <remarks>The handler runs on the pump's own thread (as on the Windows event thread, not on the
+        /// busy thread pool), so a port is never raised again while its previous handler call runs.</remarks>
         public static void PumpOnce()
         {
-            foreach (SerialPort port in FindPorts())
+            if ((DateTime.Now - _scanned).TotalMilliseconds > 200) { _ports = FindPorts(); _scanned = DateTime.Now; }
+            foreach (SerialPort port in _ports)
             {
-                if (!port.IsOpen || port.BytesToRead <= 0 || !Busy.TryAdd(port, true)) continue;
-                ThreadPool.QueueUserWorkItem(_ =>
+                try
                 {
-                    try { if (port.IsOpen) OnDataReceived.Invoke(port, new[] { CharsArgs }); }
-                    catch { }
-                    finally { Busy.TryRemove(port, out bool _); }
-                });
+                    if (port.IsOpen && port.BytesToRead > 0) OnDataReceived.Invoke(port, new[] { CharsArgs });
+                }
+                catch { }   // the port closed under us, or the handler threw: the driver would go on too
             }
         }
 
