@@ -62,7 +62,7 @@ namespace DorlaLio.Common
             // example, length 18 (0x012) has a nibble sum of 3, giving "D012".
             short intLength = (short)((leng & 0x0f) + ((leng & 0xf0) >> 4) + ((leng & 0xf00) >> 8));
             byte chk = (byte)(~(intLength % 16) + 1);
-            return ((ushort)(leng | chk << 12)).ToString("X2");
+            return ((ushort)(leng | chk << 12)).ToString("X4");
         }
 
         /// <summary>
