@@ -26,10 +26,11 @@ namespace DorlaLio
                 string msg = "";
                 // The status is two ASCII hex characters at frame offsets 7 and 8, so the text
                 // "0A" gives 10. Zero means the unit accepted the command. A non-zero status skips
-                // all decoding and takes its text from MyInvokeSet.GetCmdMsg.
+                // all decoding and takes its text from MyInvokeSet.GetCmdMsg, except code 4 on the
+                // optional parameter groups, whose cases below skip the group.
                 byte rTurn = byte.Parse(Encoding.ASCII.GetString(md.FrameData, 7, 2), System.Globalization.NumberStyles.HexNumber); //帧中返回状态位
 
-                if (rTurn != 0)
+                if (rTurn != 0 && !(rTurn == 4 && (md.Cmd == 0xCF || md.Cmd == 0xD0 || md.Cmd == 0xD5 || md.Cmd == 0xD6)))
                     msg = MyInvokeSet.GetCmdMsg(rTurn);
                 else
                 {
@@ -50,8 +51,8 @@ namespace DorlaLio
                         tempByte[m] = Byte.Parse(tempMode.Substring(2 * m, 2), System.Globalization.NumberStyles.HexNumber);
                     }
 
-                    // Decoding runs only when the status byte is zero. Every case below therefore
-                    // sees rTurn == 0 on entry, unless it overwrites tempByte itself.
+                    // Decoding runs only when the status byte is zero, or 4 on the optional
+                    // parameter groups.
                     switch (md.Cmd)
                     {
                         #region 返回帧数据解析

@@ -537,6 +537,7 @@ namespace DorlaLio
             // Frames are only collected up to this point, so any failed check above returns before
             // a single frame is sent. The device receives either the whole set or nothing. Sending
             // runs on a pool thread so the UI thread is not held while frames go out one by one.
+            _paramsTotalCount = storeQueue.Count;
             ThreadPool.QueueUserWorkItem(_ => ParamsSend(storeQueue));
             Thread.Sleep(1);
         }

@@ -136,7 +136,7 @@ namespace DorlaLio
             if (File.Exists(FileName)) File.Delete(FileName);
             // The sheet is named after the file name without folder and ".xls", for example
             // "C:\data\pack1.xls" gives "pack1".
-            string sheetName = FileName.Substring(FileName.LastIndexOf("\\") + 1).Replace(".xls", "");
+            string sheetName = Path.GetFileNameWithoutExtension(FileName);
             // The workbook is built on a separate thread so that large grids do not freeze the
             // form while the loading message is shown.
             var td = new Thread(_ =>

@@ -94,11 +94,11 @@ namespace BmsDevice
             _params[0xC6] = Pack("bdddb", 1, 40000, 44800, 48000, 10);   // pack under-voltage
             _params[0xC8] = Pack("bwwb", 1, 110, 105, 10);               // charge over-current (A)
             _params[0xCA] = Pack("bwwb", 1, -120, -110, 10);             // discharge over-current (A, kept negative)
-            _params[0xD2] = Pack("wb", 500, 12);                         // short-circuit current (A), delay in 25 us
+            _params[0xD2] = Pack("wb", 5, 1);                            // SOC group: current (A), SOC in 25 %
             _params[0xD4] = Pack("b", 4);                                // SOH in 25 %
             _params[0xA5] = Pack("ww", 3400, 30);                        // balancing: start (mV), cell difference (mV)
             _params[0x8F] = Pack("ww", 3100, 5);                         // sleep voltage (mV), delay (min)
-            _params[0x9E] = Pack("wwb", 3500, 1000, 100);                // full charge: voltage (mV), current (mA), SOC (%)
+            _params[0x9E] = Pack("wwb", 3500, 1000, 1);                  // full charge: voltage (mV), current (mA), use RSOC (0/1)
             _params[0xCC] = Pack("bwwwwww", 1, K(60), K(55), K(50), K(50), K(55), K(50));       // cell high temperature, charge inhibit
             _params[0xCE] = Pack("bwwwwww", 1, K(-20), K(-15), K(-10), K(-10), K(-20), K(-15)); // cell low temperature, discharge inhibit
             _params[0xD0] = Pack("bwww", 1, K(90), K(85), K(75));                              // MOS high temperature

@@ -1,5 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
 using System.Text;
+using System.Windows.Forms;
 using DorlaLio.Common;
+using SHDaL;
+using TelsaTec;
 using Xunit;
 
 namespace DorlaLio.Tests
@@ -18,6 +27,112 @@ namespace DorlaLio.Tests
             Assert.True(FrameSetting.CheckData(frame));
             frame[8] = (byte)'3';
             Assert.False(FrameSetting.CheckData(frame));
+        }
+
+        [Fact]
+        public void GetFrame_LengthWhoseCheckNibbleIsZero_KeepsItsFourDigits()
+        {
+            // 23 info bytes: 46 = 0x02E characters, nibble sum 16, check nibble 0: the field reads "002E".
+            byte[] frame = FrameSetting.GetFrame(new byte[23], 0x00, 0xB3, "12");
+            Assert.Equal("002E", Encoding.ASCII.GetString(frame, 9, 4));
+            Assert.Equal(18 + 46, frame.Length);
+        }
+    }
+
+    public class DbTests
+    {
+        public DbTests() => Assert.NotNull(App.Bin);   // the base folder as the program sees it
+
+        static Dictionary<double, string> Row(int i) =>
+            new Dictionary<double, string> { { 601, "2024-01-01 00:00:" + i }, { 602, i + "" }, { 612.01, "3300" } };
+
+        [Fact]
+        public void InsertRows_TableFromFirstRowKeys_ListedReadPagedRemoved_FailedInsertGivesMinus100()
+        {
+            string t = "lib" + DateTime.Now.Ticks;
+            Assert.Equal(2, new SH_DbHelper(t).InsertRows(new List<Dictionary<double, string>> { Row(0), Row(1) }));
+            List<string> names = new SH_DbHelper(null).GetTableNames();
+            Assert.Contains(t, names);
+            Assert.DoesNotContain("BMS_SN_Record", names);
+            DataTable top = new SH_DbHelper(t).GetData_Top10();
+            Assert.Equal(new[] { "Column601", "Column602", "Column612_01" }, top.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
+            Assert.Equal(1, Convert.ToInt32(top.Rows[1]["Column602"]));
+
+            using (var db = new SQLiteConnection("Data Source=" + Path.Combine(App.Bin, "Files", "DB", "RecordData.db") + ";Version=3;"))
+            {
+                db.Open();   // 10001 rows in all, in one go
+                new SQLiteCommand($"with recursive n(i) as (select 2 union all select i + 1 from n where i < 10000) insert into [{t}] select 'x', i, '3300' from n;", db).ExecuteNonQuery();
+            }
+            Assert.Equal(10, new SH_DbHelper(t).GetData_Top10().Rows.Count);
+            bool end = false;
+            Assert.Equal(10000, new SH_DbHelper(t).GetDatas(0, ref end).Rows.Count);
+            Assert.False(end);
+            Assert.Equal("10000 ", new SH_DbHelper(t).GetDatas(1, ref end).Rows[0]["Column602"]);
+            Assert.True(end);
+
+            Assert.Equal(-100, new SH_DbHelper(t).InsertRows(new List<Dictionary<double, string>> { new Dictionary<double, string> { { 601, "x" }, { 613, "y" } } }));
+
+            Assert.True(new SH_DbHelper(null).RemoveTable(t));
+            Assert.DoesNotContain(t, new SH_DbHelper(null).GetTableNames());
+            Assert.Null(new SH_DbHelper(t).GetData_Top10());
+        }
+
+        [Fact]
+        public void BmsSn_RecordedPerVersion()
+        {
+            string sn = "LIB" + DateTime.Now.Ticks;
+            Assert.False(new SH_DbHelper(null).IsSnExist(sn, "V1"));
+            Assert.True(new SH_DbHelper(null).AddBmsSn(sn, "V1"));
+            Assert.True(new SH_DbHelper(null).IsSnExist(sn, "V1"));
+            Assert.False(new SH_DbHelper(null).IsSnExist(sn, "V2"));
+        }
+
+        [Fact]
+        public void SysHelper_ListsDefaultFirst_AddsFindsDeletes()
+        {
+            List<InterverProtocolInfo> can = new SH_SysHelper().GetList("CAN");
+            Assert.Null(can[0].TypeName);
+            Assert.True(can.Count > 1 && can.Skip(1).All(p => p.TypeName == "CAN"));
+            var sys = new SH_SysHelper();
+            Assert.False(sys.IsInterverExist("7F", "CAN"));
+            Assert.True(sys.Add(new InterverProtocolInfo { TypeName = "CAN", Hex = "7F", EnName = "Test", CnName = "测试" }));
+            Assert.True(sys.IsInterverExist("7F", "CAN"));
+            Assert.False(sys.IsInterverExist("7F", "RS485"));
+            InterverProtocolInfo added = sys.GetList("CAN").Single(p => p.Hex == "7F");
+            Assert.Equal("Test(测试)", added.DisplayName);
+            Assert.True(sys.DeleteItesm(added.Id + ""));
+            Assert.False(sys.IsInterverExist("7F", "CAN"));
+        }
+    }
+
+    public class TranslateTests
+    {
+        public TranslateTests() => Assert.NotNull(App.Bin);
+
+        [Fact]
+        public void Load_TakesTheLanguageColumn_DecimalKeys_UiOnlyRowsOutOfMessages_UnknownKeyBlanks()
+        {
+            string was = Translate.ToolLanguageName;
+            try
+            {
+                Translate.Load_Translate("中文(简体)");
+                Assert.Equal(new[] { "中文(简体)", "English" }, Translate.TranslateAs_List);
+                string zh = Translate.GetText(612.01);
+                Translate.Load_Translate("English");
+                string en = Translate.GetText(612.01);
+                Assert.True(zh.Any(c => c > 127) && en.Length > 0 && en.All(c => c < 128), zh + " / " + en);
+                Assert.NotEqual(Translate.GetText(612.01), Translate.GetText(612.1));
+                Assert.Contains(Translate.UiList, m => m.ControlFullName == "FrmMain.button2");
+                Assert.DoesNotContain(Translate.MsgList, m => m.Key == 0);
+
+                var label = new Label { Text = "x" };
+                Assert.Equal(Translate.GetText(666), Translate.GetText(666, null, label));
+                Assert.Equal(666d, label.Tag);
+                Translate.GetText(99999, null, label);
+                Assert.Equal("", label.Text);
+                Assert.Null(label.Tag);
+            }
+            finally { Translate.Load_Translate(was == "" ? "English" : was); }
         }
     }
 }

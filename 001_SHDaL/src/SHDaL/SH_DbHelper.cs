@@ -49,8 +49,7 @@ namespace SHDaL
         }
 
         /// <summary>
-        /// Returns the count from FillTable, 0 when FillTable fails, and -100 when creating the
-        /// table throws.
+        /// Returns the count from FillTable, and -100 when creating the table or inserting fails.
         /// </summary>
         public int InsertRows(List<Dictionary<double, string>> rows)
         {
@@ -269,9 +268,7 @@ namespace SHDaL
             }
             catch
             {
-                // On failure it returns 0, so a caller cannot tell a failure apart from zero rows
-                // inserted.
-                return 0;
+                return -100;
             }
         }
 
