@@ -94,7 +94,7 @@ namespace BmsDevice
             _params[0xC6] = Pack("bdddb", 1, 40000, 44800, 48000, 10);   // pack under-voltage
             _params[0xC8] = Pack("bwwb", 1, 110, 105, 10);               // charge over-current (A)
             _params[0xCA] = Pack("bwwb", 1, -120, -110, 10);             // discharge over-current (A, kept negative)
-            _params[0xD2] = Pack("wb", 5, 1);                            // SOC group: current (A), SOC in 25 %
+            _params[0xD2] = Pack("wb", 500, 1);                          // short-circuit current (A), SOC in 25 %
             _params[0xD4] = Pack("b", 4);                                // SOH in 25 %
             _params[0xA5] = Pack("ww", 3400, 30);                        // balancing: start (mV), cell difference (mV)
             _params[0x8F] = Pack("ww", 3100, 5);                         // sleep voltage (mV), delay (min)

@@ -414,6 +414,8 @@ namespace DorlaLio.Tests
             app.Expect(T(502));
             Assert.Equal(2, app.Ui(() => grid.Rows.Count));
             rec = board.History[n - 2];
+            // A request sent while the read winds down is refused (668).
+            Assert.True(Until(() => !Field<bool>(app.Main, "IsHistoryGetting"), 10000), "history read still running");
 
             app.Ask = DialogResult.OK;
             app.Click("button27");
