@@ -5,7 +5,6 @@ using System.IO;
 using System.Windows.Forms;
 using System.Xml;
 using TelsaTec;
-using TelsaTec;
 
 
 namespace DorlaLio

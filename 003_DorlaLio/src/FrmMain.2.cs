@@ -10,7 +10,6 @@ using BMS_Upgrade;
 using DevComponents.DotNetBar.Controls;
 using SH_Entities;
 using TelsaTec;
-using SH_Entities;
 using static SH_Entities.EnumObj;
 
 namespace DorlaLio

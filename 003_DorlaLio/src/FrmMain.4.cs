@@ -940,7 +940,10 @@ namespace DorlaLio
         private void CmbxDisplayAddr_SelectedIndexChanged(object sender, EventArgs e)
         {
             if (cmbxDisplayAddr.SelectedIndex < 0) return;
+            // The display timer skips its pass while the shown address changes.
+            IsDisplay_ManualChanging = true;
             Display_addr = byte.Parse(cmbxDisplayAddr.SelectedItem.ToString());
+            IsDisplay_ManualChanging = false;
         }
 
         private void ChkIsAutoDisplay_CheckedChanged(object sender, EventArgs e)

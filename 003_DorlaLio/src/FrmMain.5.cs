@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using DevComponents.DotNetBar.Controls;
 using SH_Entities;
 using static SH_Entities.EnumObj;
-using SH_Entities;
 namespace DorlaLio
 {
     public partial class FrmMain : Form

@@ -10,7 +10,6 @@ using System.Data;
 using SH_Entities;
 using TelsaTec;
 using SqlHelperLB;
-using TelsaTec;
 using DevComponents.DotNetBar.Controls;
 using System.Drawing;
 using System.Net.Sockets;

@@ -3,7 +3,7 @@ namespace DorlaLio
     public static class LogManager
     {
         /// <summary>
-        /// Only passed as the ignored note of Translate.GetText; deliberately left null.
+        /// The note given with key 0.002, the tool name shown in upgrade-only mode.
         /// </summary>
         public static readonly string RecordKeyAddr009 = null;
     }

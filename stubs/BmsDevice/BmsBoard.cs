@@ -41,6 +41,7 @@ namespace BmsDevice
         public byte Relays, DiState, Mains, ChargeLimit = 0x08, IntermittentThreshold, PowerOnSetting;
         public bool TestMode;
         public readonly List<byte[]> History = new List<byte[]>();
+        public readonly Dictionary<byte, byte[]> Calibrations = new Dictionary<byte, byte[]>();   // last INFO per calibration CID2
 
         readonly Random _rnd;
         readonly double[] _cellOffset = new double[Cells], _cellWalk = new double[Cells], _tempWalk = new double[CellTemps + 2];
@@ -489,7 +490,9 @@ namespace BmsDevice
                     BatteryNo = (ushort)((info[0] << 8) | info[1]);
                     return 0;
                 case 0x98: case 0x99: case 0x9A: case 0x9B: case 0x9C:   // calibrations (and activate/set/clear)
-                    return info.Length == 2 || info.Length == 4 ? (byte)0 : (byte)5;
+                    if (info.Length != 2 && info.Length != 4) return 5;
+                    Calibrations[cid2] = info;
+                    return 0;
                 default:
                     return 4;
             }

@@ -1,4 +1,4 @@
-// Stand-in for the BMS board: entry point that serves BmsBoard on a serial device path or on stdio.
+// Stand-in for the BMS board: entry point that serves BmsBoard on a serial device path.
 using System;
 using System.IO;
 using System.Threading;
@@ -7,12 +7,12 @@ namespace BmsDevice
 {
     public static class Program
     {
-        // Usage: BmsDevice.exe [PATH | -] [RS232] [--addr N] [-v]
-        //   PATH  the device end of a pty pair (default "-": stdin/stdout, e.g. under socat EXEC)
+        // Usage: BmsDevice.exe PATH [RS232] [--addr N] [-v]
+        //   PATH  the device end of a pty pair
         //   RS232 answer the RS232 file code; the default address is then 1 (the first pack number)
         public static int Main(string[] args)
         {
-            string path = "-";
+            string path = null;
             bool rs232 = false, verbose = false;
             int addr = -1;
             for (int i = 0; i < args.Length; i++)
@@ -26,11 +26,6 @@ namespace BmsDevice
             var board = new BmsBoard((byte)(addr >= 0 ? addr : rs232 ? 1 : 0), rs232);
             TextWriter log = verbose ? Console.Error : null;
             Console.Error.WriteLine("BmsDevice: address {0}, {1}, on {2}", board.Address, rs232 ? "RS232" : "RS485", path);
-            if (path == "-")
-            {
-                board.Serve(Console.OpenStandardInput(), Console.OpenStandardOutput(), log);
-                return 0;
-            }
             while (true)
             {
                 try

@@ -7,7 +7,7 @@ namespace DevComponents.DotNetBar.Controls
 {
     public class ProgressBarX : Control
     {
-        private int _minimum, _maximum = 100, _value;
+        private int _maximum = 100, _value;
         private Color _chunkColor = Color.FromArgb(46, 197, 102);
 
         public ProgressBarX()
@@ -16,26 +16,18 @@ namespace DevComponents.DotNetBar.Controls
                      ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true);
         }
 
-        public int Minimum
-        {
-            get => _minimum;
-            set { _minimum = value; if (_maximum < value) _maximum = value; Value = _value; }
-        }
-
         public int Maximum
         {
             get => _maximum;
-            set { _maximum = value; if (_minimum > value) _minimum = value; Value = _value; }
+            set { _maximum = value; Value = _value; }
         }
 
-        /// <summary>Clamped to Minimum…Maximum.</summary>
+        /// <summary>Clamped to 0…Maximum.</summary>
         public int Value
         {
             get => _value;
-            set { _value = Math.Max(_minimum, Math.Min(_maximum, value)); Invalidate(); }
+            set { _value = Math.Max(0, Math.Min(_maximum, value)); Invalidate(); }
         }
-
-        public int Step { get; set; } = 10;
 
         public Color ChunkColor
         {
@@ -43,7 +35,8 @@ namespace DevComponents.DotNetBar.Controls
             set { _chunkColor = value; Invalidate(); }
         }
 
-        public void PerformStep() => Value = _value + Step;
+        /// <summary>Advances by 10, the control's default step.</summary>
+        public void PerformStep() => Value = _value + 10;
 
         protected override void OnTextChanged(EventArgs e)
         {
@@ -55,8 +48,7 @@ namespace DevComponents.DotNetBar.Controls
         {
             var g = e.Graphics;
             g.Clear(BackColor);
-            var range = _maximum - _minimum;
-            var w = range <= 0 ? 0 : (int)((long)(Width - 2) * (_value - _minimum) / range);
+            var w = _maximum <= 0 ? 0 : (int)((long)(Width - 2) * _value / _maximum);
             using (var b = new SolidBrush(_chunkColor))
                 g.FillRectangle(b, 1, 1, w, Height - 2);
             ControlPaint.DrawBorder(g, ClientRectangle, Color.Gray, ButtonBorderStyle.Solid);

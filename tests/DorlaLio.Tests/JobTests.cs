@@ -304,12 +304,15 @@ namespace DorlaLio.Tests
         {
             app.OpenPort();
             app.Page(5);
+            board.Calibrations.Clear();
             app.Set("textBox65", "3300");
             app.Click("button33");
             app.Expect(T(41));
+            Assert.Equal(new byte[] { 0x0C, 0xE4 }, board.Calibrations[0x98]);   // 3300 mV
             app.Set("textBox67", "10000");
             app.Click("button35");
             app.Expect(T(533));
+            Assert.Equal(new byte[] { 0x03, 0xE8 }, board.Calibrations[0x9B]);   // 10000 shown, sent in tenths: 1000
             double[] r = Range("TotalVoltage");
             app.Set("textBox66", "9");
             app.Click("button34");

@@ -128,7 +128,7 @@ namespace SHDaL
             if (!string.IsNullOrEmpty(sql))
             {
                 // Errors are swallowed here, so a failed create only shows up later, when
-                // FillTable returns 0.
+                // FillTable returns -100.
                 try
                 {
                     SQLiteCommand TableSql = new SQLiteCommand(sql, MyDbConnection);
