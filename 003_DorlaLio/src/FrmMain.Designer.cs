@@ -1041,6 +1041,7 @@ namespace DorlaLio
                 this.chkShowCmd, this.gridVwSendAndRec});
             this.tableLayoutPanel12.Name = "tableLayoutPanel12";
             this.tableLayoutPanel13.AutoSize = true;
+            this.tableLayoutPanel13.AutoScroll = true;
             this.tableLayoutPanel13.AutoSizeMode = System.Windows.Forms.AutoSizeMode.GrowAndShrink;
             this.tableLayoutPanel13.ColumnCount = 3;
             this.tableLayoutPanel13.Controls.AddRange(new System.Windows.Forms.Control[] {this.flowLayoutPanel7,
