@@ -383,9 +383,8 @@ namespace DorlaLio
 
                     string param1 = ConfigurationManager.AppSettings["Params1"];
                     // Upgrade-only mode: hides the logo, renames the tool and leaves only the
-                    // seventh navigation button visible. A missing Params1 setting throws here and
-                    // skips the remaining startup steps.
-                    if (param1.ToLower() == "up")
+                    // seventh navigation button visible. A missing Params1 setting is the normal mode.
+                    if ((param1 ?? "").ToLower() == "up")
                     {
                         Control c = ParentForm.Controls.Find("pictureBox1", true)[0];
                         c.Visible = false;

@@ -327,13 +327,13 @@ namespace DorlaLio
                                 // The 0xC4 layout is 1 enable byte, three 4-byte big-endian values
                                 // and 1 byte, which is 14 bytes. Values are in thousandths. For
                                 // example 00 00 13 88 is 5000 and shows "5.00".
-                                ulong lrVUpV = (ulong)((tempByte[index++] << 24) + (tempByte[index++] << 16) + (tempByte[index++] << 8) + tempByte[index++]);
+                                uint lrVUpV = (uint)((tempByte[index++] << 24) + (tempByte[index++] << 16) + (tempByte[index++] << 8) + tempByte[index++]);
                                 MyInvokeSet.SetComboBoxTxt(parameterText_5, (lrVUpV / 1000d).ToString("f2"));
                                 //告警下限后回迟值
-                                ulong lrVUpChiV = (ulong)((tempByte[index++] << 24) + (tempByte[index++] << 16) + (tempByte[index++] << 8) + tempByte[index++]);
+                                uint lrVUpChiV = (uint)((tempByte[index++] << 24) + (tempByte[index++] << 16) + (tempByte[index++] << 8) + tempByte[index++]);
                                 MyInvokeSet.SetComboBoxTxt(parameterText_6, (lrVUpChiV / 1000d).ToString("f2"));
                                 //保护下限
-                                ulong lrBHV = (ulong)((tempByte[index++] << 24) + (tempByte[index++] << 16) + (tempByte[index++] << 8) + tempByte[index++]);
+                                uint lrBHV = (uint)((tempByte[index++] << 24) + (tempByte[index++] << 16) + (tempByte[index++] << 8) + tempByte[index++]);
                                 MyInvokeSet.SetComboBoxTxt(parameterText_7, (lrBHV / 1000d).ToString("f2"));
                                 //保护下限后回迟
                                 byte lrBHChiV = tempByte[index++];
@@ -555,6 +555,7 @@ namespace DorlaLio
                                 _paramsFinishedCount++;
                                 int progress = _paramsFinishedCount * 100 / _paramsTotalCount;
                                 msg = Translate.GetText(584, null, null) + progress.ToString() + "%";
+                                rTurn = 0;
                             }
                             else msg = Translate.GetText(202, null, null);
                             break;
@@ -603,6 +604,7 @@ namespace DorlaLio
                                 _paramsFinishedCount++;
                                 int progress = _paramsFinishedCount * 100 / _paramsTotalCount;
                                 msg = Translate.GetText(587.3, "环境温度参数 该组数据不存在，跳过", null) + progress.ToString() + "%";
+                                rTurn = 0;
                                 Thread.Sleep(1000);
                             }
                             else

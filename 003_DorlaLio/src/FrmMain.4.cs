@@ -767,6 +767,7 @@ namespace DorlaLio
                     int timeout = 0;
                     // Every address from MonitorAddr_From to MonitoringAddr_To must already exist
                     // in UiMonitorDic. A missing one throws, and the tick is skipped.
+                    lock (UiMonitorDic)
                     for (byte i = MonitorAddr_From; i <= MonitoringAddr_To; i++)
                     {
                         if (UiMonitorDic[i].CommStatus == SH_Entities.EnumObj.Communication.OK)

@@ -15,6 +15,7 @@ using System.Drawing;
 using System.Net.Sockets;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
+using NPOI.SS.Util;
 using NPOI.HSSF.Util;
 using System.Security.Cryptography;
 using NPOI.HPSF;
@@ -134,8 +135,9 @@ namespace DorlaLio
             // this step a shorter workbook would leave stale bytes from the old file at its end.
             if (File.Exists(FileName)) File.Delete(FileName);
             // The sheet is named after the file name without folder and ".xls", for example
-            // "C:\data\pack1.xls" gives "pack1".
-            string sheetName = Path.GetFileNameWithoutExtension(FileName);
+            // "C:\data\pack1.xls" gives "pack1"; characters a sheet name may not hold, such as
+            // "[", become spaces, and it is cut to 31 characters.
+            string sheetName = WorkbookUtil.CreateSafeSheetName(Path.GetFileNameWithoutExtension(FileName));
             // The workbook is built on a separate thread so that large grids do not freeze the
             // form while the loading message is shown.
             var td = new Thread(_ =>
@@ -241,7 +243,7 @@ namespace DorlaLio
             if (result != DialogResult.OK) return;
             string FileName = sdf.FileName;
             if (File.Exists(FileName)) File.Delete(FileName);
-            string sheetName = FileName.Substring(FileName.LastIndexOf("\\") + 1).Replace(".xls", "");
+            string sheetName = WorkbookUtil.CreateSafeSheetName(FileName.Substring(FileName.LastIndexOf("\\") + 1).Replace(".xls", ""));
             var td = new Thread(_ =>
             {
                 var loading = Translate.GetText(592, "正在执行中，请稍候...");
@@ -477,8 +479,7 @@ namespace DorlaLio
                             foreach (XmlNode node in APPInCluNode)
                             {
                                 // A Param without an Index attribute makes the indexer return null
-                                // and throws here. There is no catch, so the error ends the thread
-                                // while finally still closes the message.
+                                // and throws here; the catch below shows the failure.
                                 if (node.Attributes == null) continue;
                                 var parameterTextName = $"parameterText_{node.Attributes["Index"].Value}";
                                 var parameterTextVal = node.InnerText;
@@ -494,6 +495,10 @@ namespace DorlaLio
 
                     Thread.Sleep(800);
                     MsgFrmShow(EnumObj.ImageName.OK, Translate.GetText(593, "全部完成"));
+                }
+                catch
+                {
+                    MsgFrmShow(EnumObj.ImageName.Warning, Translate.GetText(65, "失败"));
                 }
                 finally
                 {

@@ -487,6 +487,7 @@ namespace DorlaLio
 
         private void TranslateTo(string translateName)
         {
+            bool isDone = false;
             try
             {
                 MsgFrmShow(EnumObj.ImageName.Loading, Translate.GetText(592, "正在执行中，请稍候..."));
@@ -504,6 +505,7 @@ namespace DorlaLio
                 {
                     ModelQue_Monitoring.Clear();
                 }
+                isDone = true;
             }
             catch
             {
@@ -511,7 +513,7 @@ namespace DorlaLio
             }
             finally
             {
-                MsgFrmShowAndClose(EnumObj.ImageName.OK, Translate.GetText(593, "完成。"),600);
+                MsgFrmShowAndClose(isDone ? EnumObj.ImageName.OK : EnumObj.ImageName.Warning, isDone ? Translate.GetText(593, "完成。") : Translate.GetText(65, "失败"), 600);
                 MonitoringContinue();
             }
         }
@@ -1020,7 +1022,7 @@ namespace DorlaLio
         private void btnStartCurrentSet_Click(object sender, EventArgs e)
         {
             ushort num;
-            if (!ushort.TryParse(this.cmbxStartCurrent.Text, out num))
+            if (!ushort.TryParse(this.cmbxStartCurrent.Text, out num) || num > 655)
             {
                 this.MsgFrmShowAndCloseByThread(EnumObj.ImageName.Warning, string.Format(Translate.GetText(651.2, "请正确输入范围值：A~B"), 0, 655));
                 return;

@@ -842,6 +842,8 @@ namespace DorlaLio
                 e.Graphics.FillRectangle(foreBrush, tabRect);
                 e.Graphics.DrawString(tabName, foreFont, foreBrushFont, tabRect, strF);
             }
+            strF.Dispose(); foreBrush.Dispose(); foreBrushFont.Dispose(); foreFont.Dispose();
+            selectBrush.Dispose(); selectBrushFont.Dispose(); selectFont.Dispose();
         }
     }
 }

@@ -39,9 +39,9 @@ namespace DorlaLio
             MsgList.Clear();
             TranslateAs_List.Clear();
 
-            // If anything below throws, the stream is not disposed, leaving the file open.
-            var fs = new FileStream(FilePath, FileMode.Open, FileAccess.Read);
-            var wk = new HSSFWorkbook(fs);
+            // The workbook is read whole, so the file is closed right after, also when that fails.
+            HSSFWorkbook wk;
+            using (var fs = new FileStream(FilePath, FileMode.Open, FileAccess.Read)) wk = new HSSFWorkbook(fs);
             var sheet = wk.GetSheetAt(0);
             var lastRowNum = sheet.LastRowNum;
             // Stays -1 when no header cell matches the language; GetCell(-1) then makes every Msg
@@ -84,8 +84,8 @@ namespace DorlaLio
                 var model = new TranslateModel
                 {
                     TranslateAs = ToolLanguageName,
-                    Key = double.Parse(row.GetCell(0).NumericCellValue + ""),
-                    MsgType = row.GetCell(1).StringCellValue ?? "",
+                    Key = d,
+                    MsgType = row.GetCell(1)?.ToString() ?? "",
                     ControlFullName = (row.GetCell(2)?.ToString() ?? "").StartsWith("--") ? "" : (row.GetCell(2)?.ToString() ?? ""),
                     Note = (row.GetCell(3)?.ToString() ?? "").StartsWith("--") ? "" : (row.GetCell(3)?.ToString() ?? ""),
                     Msg = (row.GetCell(TranslateAs_Index)?.ToString() ?? "").StartsWith("--") ? "" : (row.GetCell(TranslateAs_Index)?.ToString() ?? "")
@@ -100,7 +100,6 @@ namespace DorlaLio
                     MsgList.Add(model);
                 }
             }
-            fs.Dispose();
         }
 
         /// <summary>
@@ -194,9 +193,7 @@ namespace DorlaLio
                     String NumberStr = NumberReg.Match(columnOldHeaderText).ToString();
                     if (!string.IsNullOrEmpty(NumberStr))
                     {
-                        // LastIndexOf finds the last occurrence of the first number, which can
-                        // differ from where the match was found.
-                        string remainStr = columnOldHeaderText.Substring(columnOldHeaderText.LastIndexOf(NumberStr));
+                        string remainStr = columnOldHeaderText.Substring(columnOldHeaderText.IndexOf(NumberStr));
                         dgv.Columns[i].HeaderText += remainStr;
                     }
                     dgv.Columns[i].Tag = lngKey;
@@ -269,7 +266,7 @@ namespace DorlaLio
                     String NumberStr = NumberReg.Match(columnOldText).ToString();
                     if (!string.IsNullOrEmpty(NumberStr))
                     {
-                        string remainStr = columnOldText.Substring(columnOldText.LastIndexOf(NumberStr));
+                        string remainStr = columnOldText.Substring(columnOldText.IndexOf(NumberStr));
                         lver.Columns[i].Text += remainStr;
                     }
                     lver.Columns[i].Tag = msgTm.Key;
@@ -284,9 +281,9 @@ namespace DorlaLio
                 for (int i = 0; i < rowCount1; i++)
                 {
                     ListViewItem row = lver.Items[i];
-                    for (int j = 0; j < columnCount1; j++)
+                    for (int j = 0; j < columnCount1 && j < row.SubItems.Count; j++)
                     {
-                        bool isDateTime = row.SubItems[j].GetType() == typeof(DateTime);
+                        bool isDateTime = DateTime.TryParse(row.SubItems[j].Text, out _);
                         if (!isDateTime)
                             continue;
 
@@ -300,9 +297,10 @@ namespace DorlaLio
                 }
                 return "";
             }
-            // A plain key lookup: with a control, both Text and Tag are set, and an unknown key
-            // blanks Text and clears Tag.
-            TranslateModel tm = Translate.GetModel_ByKey(key);
+            // A plain key lookup: with a control, both Text and Tag are set (a key that Translate_Ui
+            // stored from a UI-only row is found in UiList), and an unknown key blanks Text and
+            // clears Tag.
+            TranslateModel tm = Translate.GetModel_ByKey(key) ?? (myControl != null ? UiList.Find(t => t.Key == key) : null);
             if (tm != null)
             {
                 if (myControl == null)

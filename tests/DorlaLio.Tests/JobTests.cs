@@ -288,6 +288,11 @@ namespace DorlaLio.Tests
             app.FileName = file;
             app.Click("button23");
             app.See("parameterText_1", (board.Field(0xC0, 1) / 1000d).ToString("f2"));
+            string bad = Out("bad.xml");
+            File.WriteAllText(bad, "<Params><Param>3.70</Param></Params>");   // no Index
+            app.FileName = bad;
+            app.Click("button23");
+            app.Expect(T(65));
 
             app.Set("parameterText_1", "3.60");
             app.Clear();
@@ -426,7 +431,7 @@ namespace DorlaLio.Tests
             app.Expect(T(553));
             Assert.Empty(board.History);
 
-            string file = Out("history.xls");
+            string file = Out("history [board 1].xls");   // brackets, which a sheet name may not hold
             app.FileName = file;
             app.Click("button26");
             app.Expect(T(39.1));
@@ -523,9 +528,12 @@ namespace DorlaLio.Tests
 
             app.Click("btnStartCurrentRead");
             app.See("cmbxStartCurrent", board.StartCurrent + "");
-            app.Set("cmbxStartCurrent", "x");
-            app.Click("btnStartCurrentSet");
-            app.Expect(string.Format(T(651.2), 0, 655));
+            foreach (string bad in new[] { "x", "656" })
+            {
+                app.Set("cmbxStartCurrent", bad);
+                app.Click("btnStartCurrentSet");
+                app.Expect(string.Format(T(651.2), 0, 655));
+            }
             app.Set("cmbxStartCurrent", "250");
             app.Click("btnStartCurrentSet");
             Assert.True(Until(() => board.StartCurrent == 250));
@@ -613,6 +621,14 @@ namespace DorlaLio.Tests
                 Assert.Equal(Admin, app.Ui(() => up.UpFrm.TxtPwd.Text));
             }
             finally { app.Ui(() => up.ParentForm.Hide()); }
+
+            KeyValueConfigurationCollection settings = Field<Configuration>(system, "cfg").AppSettings.Settings;
+            settings.Remove("Params1");
+            FrmMain plain;
+            try { plain = app.Another(CommunicationType.RS485); }
+            finally { settings.Add("Params1", ""); }
+            try { Assert.Equal(Color.DodgerBlue, app.Ui(() => app.C<Button>("Btn1", plain).BackColor)); }   // page 1 shown
+            finally { app.Ui(() => plain.ParentForm.Hide()); }
         }
     }
 }

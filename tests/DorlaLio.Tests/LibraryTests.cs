@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using DorlaLio.Common;
+using NPOI.HSSF.UserModel;
 using SHDaL;
 using TelsaTec;
 using Xunit;
@@ -30,12 +31,16 @@ namespace DorlaLio.Tests
         }
 
         [Fact]
-        public void GetFrame_LengthWhoseCheckNibbleIsZero_KeepsItsFourDigits()
+        public void GetFrame_LengthWhoseCheckNibbleIsZero_ChecksumBelow0x1000_KeepTheirFourDigits()
         {
             // 23 info bytes: 46 = 0x02E characters, nibble sum 16, check nibble 0: the field reads "002E".
             byte[] frame = FrameSetting.GetFrame(new byte[23], 0x00, 0xB3, "12");
             Assert.Equal("002E", Encoding.ASCII.GetString(frame, 9, 4));
             Assert.Equal(18 + 46, frame.Length);
+            // 435 bytes of 0xFF: the characters sum to 0xF047, so the checksum is 0x0FB9.
+            frame = FrameSetting.GetFrame(Enumerable.Repeat((byte)0xFF, 435).ToArray(), 0x00, 0x42, "12");
+            Assert.Equal("0FB9", Encoding.ASCII.GetString(frame, frame.Length - 5, 4));
+            Assert.True(FrameSetting.CheckData(frame));
         }
     }
 
@@ -133,6 +138,47 @@ namespace DorlaLio.Tests
                 Assert.Null(label.Tag);
             }
             finally { Translate.Load_Translate(was == "" ? "English" : was); }
+        }
+
+        [Fact]
+        public void Load_KeyStoredAsText_RowWithoutType_UiOnlyKeyKeptOnSecondPass()
+        {
+            string file = Path.Combine(App.Bin, "Files", "Translate", "Translate.xls");
+            byte[] shipped = File.ReadAllBytes(file);
+            string was = Translate.ToolLanguageName;
+            try
+            {
+                var wb = new HSSFWorkbook();
+                var sheet = wb.CreateSheet();
+                var rows = new object[][]
+                {
+                    new object[] { "Key", "Type", "Control", "Note", "中文(简体)", "English" },
+                    new object[] { 7001d },                                  // no type cell
+                    new object[] { "7002", "msg", "", "", "二", "Two" },    // key typed as text
+                    new object[] { 7003d, "ui", "F.lbl", "", "三", "Three" },
+                };
+                for (int i = 0; i < rows.Length; i++)
+                {
+                    var row = sheet.CreateRow(i);
+                    for (int j = 0; j < rows[i].Length; j++)
+                        if (rows[i][j] is double v) row.CreateCell(j).SetCellValue(v); else row.CreateCell(j).SetCellValue((string)rows[i][j]);
+                }
+                using (var fs = File.Create(file)) wb.Write(fs);
+                Translate.Load_Translate("English");
+                Assert.Equal("Two", Translate.GetText(7002));
+
+                var form = new Form { Name = "F" };
+                var lbl = new Label { Name = "lbl" };
+                form.Controls.Add(lbl);
+                Translate.Translate_Ui(form, form.Controls);
+                Translate.Translate_Ui(form, form.Controls);   // now through the key stored in Tag
+                Assert.Equal("Three", lbl.Text);
+            }
+            finally
+            {
+                File.WriteAllBytes(file, shipped);
+                Translate.Load_Translate(was == "" ? "English" : was);
+            }
         }
     }
 }

@@ -120,7 +120,8 @@ namespace DorlaLio.Tests
         {
             app.OpenPort();
             app.Page(6);
-            app.Tamper = f => InfoLength(f) == 7 ? BmsBoard.Frame("12", 0, 4, null) : f;   // 0xD0: CID2 invalid
+            // 0xD0 and 0xD6: CID2 invalid
+            app.Tamper = f => InfoLength(f) == 7 || InfoLength(f) == 13 && Info(f).SequenceEqual(app.Board.Param(0xD6)) ? BmsBoard.Frame("12", 0, 4, null) : f;
             app.Click("button28");
             app.Expect(T(586) + "100%", 10000);
             app.Tamper = null;

@@ -64,8 +64,7 @@ namespace SHDaL
             }
             catch
             {
-                // The connection stays open on this path, because CloseDatabase is skipped when an
-                // exception is thrown.
+                CloseDatabase();
                 return -100;
             }
         }

@@ -188,6 +188,11 @@ namespace SHDaL
             catch
             {
             }
+            finally
+            {
+                reader.Close();
+                cmd.Dispose();
+            }
             return rx;
 
         }

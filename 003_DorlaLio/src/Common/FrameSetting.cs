@@ -75,7 +75,7 @@ namespace DorlaLio.Common
             {
                 sum = (int)(sum + chk[i + start]);
             }
-            string ss = ((ushort)(~(sum % 0x10000) + 1)).ToString("X2");
+            string ss = ((ushort)(~(sum % 0x10000) + 1)).ToString("X4");
             return System.Text.Encoding.ASCII.GetBytes(ss);
         }
     }
