@@ -12,11 +12,13 @@ LOG=$ROOT/build/test.log
 mkdir -p "$ROOT/build"
 cd tests/DorlaLio.Tests/bin/Debug/net48
 set +e
-MONO_IOMAP=all xvfb-run -a env LD_PRELOAD="$NATIVE/libptymodem.so" LD_LIBRARY_PATH="$NATIVE" \
-    mono "$RUNNER" DorlaLio.Tests.dll -noshadow -parallel none 2>&1 | tee "$LOG"
+# Mono's file dialog opens in the desktop folder and refuses to go on when that folder is missing.
+# A dialog left open keeps the runner from unloading the tests, so the run is cut off after 15 minutes.
+MONO_IOMAP=all XDG_DESKTOP_DIR="$ROOT/build" xvfb-run -a env LD_PRELOAD="$NATIVE/libptymodem.so" LD_LIBRARY_PATH="$NATIVE" \
+    timeout 900 mono "$RUNNER" DorlaLio.Tests.dll -noshadow -parallel none 2>&1 | tee "$LOG"
 rc=${PIPESTATUS[0]}
 set -e
-summary=$(grep -E "Total: [0-9]+" "$LOG" | tail -1)
+summary=$(grep -E "Total: [0-9]+" "$LOG" | tail -1 || true)
 total=$(echo "$summary" | sed -E 's/.*Total: ([0-9]+).*/\1/')
 errors=$(echo "$summary" | sed -E 's/.*Errors: ([0-9]+).*/\1/')
 failed=$(echo "$summary" | sed -E 's/.*Failed: ([0-9]+).*/\1/')
