@@ -31,5 +31,7 @@ trap 'exit 130' INT TERM
 "$ROOT/scripts/device.sh" start $MODE ${BMS_DEVICE_ARGS:-}
 
 cd "$OUT"
+# Mono's file dialog opens in the desktop folder and refuses to save while that folder is missing.
+[ -d "${XDG_DESKTOP_DIR:-$HOME/Desktop}" ] || export XDG_DESKTOP_DIR=$HOME
 MONO_IOMAP=all LD_PRELOAD="$NATIVE/libptymodem.so" LD_LIBRARY_PATH="$NATIVE${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}" \
     mono "$HOST" DorlaLio.exe $MODE
