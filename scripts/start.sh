@@ -9,7 +9,7 @@ MODE=${1:-}
 [ -z "$MODE" ] || [ "$MODE" = RS232 ] || { echo "usage: $0 [RS232]" >&2; exit 2; }
 [ -n "${DISPLAY:-}" ] || { echo "start.sh: no DISPLAY (e.g. Xvfb :99 & export DISPLAY=:99)" >&2; exit 2; }
 
-OUT=$ROOT/003_DorlaLio/bin/Debug/net48
+OUT=$ROOT/DorlaLio/bin/Debug/net48
 HOST=$ROOT/stubs/SerialEventHost/bin/Debug/net48/SerialEventHost.exe
 
 # build PROJECT OUTPUT SOURCE_DIRS...: dotnet build when OUTPUT is missing or older than a source.
@@ -21,7 +21,7 @@ build() {
         log=$(dotnet build "$proj" -nologo -v q 2>&1) || { echo "$log" >&2; return 1; }
     fi
 }
-build "$ROOT/003_DorlaLio/DorlaLio.csproj" "$OUT/DorlaLio.exe" "$ROOT/001_SHDaL" "$ROOT/002_TelsaTec" "$ROOT/003_DorlaLio" "$ROOT/stubs/DevComponents"
+build "$ROOT/DorlaLio/DorlaLio.csproj" "$OUT/DorlaLio.exe" "$ROOT/SHDaL" "$ROOT/TelsaTec" "$ROOT/DorlaLio" "$ROOT/stubs/DevComponents"
 build "$ROOT/stubs/BmsDevice/BmsDevice.csproj" "$ROOT/stubs/BmsDevice/bin/Debug/net48/BmsDevice.exe" "$ROOT/stubs/BmsDevice"
 build "$ROOT/stubs/SerialEventHost/SerialEventHost.csproj" "$HOST" "$ROOT/stubs/SerialEventHost"
 NATIVE=$("$ROOT/scripts/device.sh" native)
