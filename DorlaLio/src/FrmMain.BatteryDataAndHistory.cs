@@ -408,7 +408,7 @@ namespace DorlaLio
             {
                 dataGridView1.Rows.Clear();
 
-                // A paused read is still blocked in GetHitory. The flag and the event make it
+                // A paused read is still blocked in GetHistory. The flag and the event make it
                 // leave its loop, and the sleep gives it time to exit before a second reader
                 // starts.
                 if (_isHistoryPaused)
@@ -421,7 +421,7 @@ namespace DorlaLio
 
                 // The read runs on its own thread so the form stays responsive during the 100 ms
                 // gaps and the retries.
-                Thread trHisToryGet = new Thread(o => GetHitory(from, to));
+                Thread trHisToryGet = new Thread(o => GetHistory(from, to));
                 trHisToryGet.Start();
             }
             else
@@ -436,7 +436,7 @@ namespace DorlaLio
 
         #region 历史事件
 
-        private void GetHitory(ushort from, ushort to)
+        private void GetHistory(ushort from, ushort to)
         {
             try
             {
@@ -491,9 +491,9 @@ namespace DorlaLio
 
                     // Replies left over from earlier requests are cleared before sending, so the
                     // reply dequeued below belongs to this index.
-                    lock (ModelQue_History_BytBtn)
+                    lock (ModelQue_History_ByBtn)
                     {
-                        ModelQue_History_BytBtn.Clear();
+                        ModelQue_History_ByBtn.Clear();
                     }
 
                     var result = PortWrite(fmInfo);
@@ -503,11 +503,11 @@ namespace DorlaLio
                         HistoryResult dataReadResult = HistoryResult.None;
                         // Success on the send with an empty queue leaves the result at None, which
                         // counts as a failed record.
-                        if (ModelQue_History_BytBtn.Count > 0)
+                        if (ModelQue_History_ByBtn.Count > 0)
                         {
-                            lock (ModelQue_History_BytBtn)
+                            lock (ModelQue_History_ByBtn)
                             {
-                                Model model = ModelQue_History_BytBtn.Dequeue();
+                                Model model = ModelQue_History_ByBtn.Dequeue();
                                 dataReadResult = DeFrame_History(model);
                             }
                         }
@@ -600,8 +600,8 @@ namespace DorlaLio
             {
                 // Byte 7-8 of the frame is read as two ASCII hex digits; only 0 goes on to decode
                 // the record, any other value yields Faild, which the caller counts as an error.
-                byte eventOrNot = Byte.Parse(Encoding.ASCII.GetString(entity.FrameData, 7, 2), System.Globalization.NumberStyles.HexNumber);
-                if (eventOrNot == 0)
+                byte rtn = Byte.Parse(Encoding.ASCII.GetString(entity.FrameData, 7, 2), System.Globalization.NumberStyles.HexNumber);
+                if (rtn == 0)
                 {
                     try
                     {
@@ -620,271 +620,271 @@ namespace DorlaLio
                         if (info_bytes.Length > 0)
                         {
                             ///年月日时分秒
-                            int index_Int_to_Str = 0;
+                            int infoIndex = 0;
                             // The record opens with six bytes: a year offset from 2000, then
                             // month, day, hour, minute and second, each padded to two digits. For
                             // example 24,3,5,9,7,1 becomes "2024-03-05 09:07:01".
-                            string dt = String.Format("{0}-{1}-{2} {3}:{4}:{5}", (info_bytes[index_Int_to_Str++] + 2000),
-                                info_bytes[index_Int_to_Str++].ToString().PadLeft(2, '0'), info_bytes[index_Int_to_Str++].ToString().PadLeft(2, '0'),
-                                info_bytes[index_Int_to_Str++].ToString().PadLeft(2, '0'), info_bytes[index_Int_to_Str++].ToString().PadLeft(2, '0'),
-                                info_bytes[index_Int_to_Str++].ToString().PadLeft(2, '0'));
+                            string dt = String.Format("{0}-{1}-{2} {3}:{4}:{5}", (info_bytes[infoIndex++] + 2000),
+                                info_bytes[infoIndex++].ToString().PadLeft(2, '0'), info_bytes[infoIndex++].ToString().PadLeft(2, '0'),
+                                info_bytes[infoIndex++].ToString().PadLeft(2, '0'), info_bytes[infoIndex++].ToString().PadLeft(2, '0'),
+                                info_bytes[infoIndex++].ToString().PadLeft(2, '0'));
 
-                            ///温度
+                            ///电压
 
 
-                            int tempLength = (int)info_bytes[index_Int_to_Str++];
-                            List<ushort> temp_List = new List<ushort>();
+                            int cellCount = (int)info_bytes[infoIndex++];
+                            List<ushort> cellVolt_List = new List<ushort>();
 
-                            ushort tempMax = 0;
-                            ushort tempMin = UInt16.MaxValue;
-                            for (int j = 0; j < tempLength; j++)
+                            ushort cellVoltMax = 0;
+                            ushort cellVoltMin = UInt16.MaxValue;
+                            for (int j = 0; j < cellCount; j++)
                             {
                                 try
                                 {
-                                    // A temperature that runs past the end of the buffer is
-                                    // dropped without a word, and the loop goes on; the voltage,
+                                    // A cell voltage that runs past the end of the buffer is
+                                    // dropped without a word, and the loop goes on; the temperature,
                                     // current and capacity reads below have no such guard, so a
                                     // short record throws there and returns Faild.
-                                    ushort item_Temp = (ushort)((info_bytes[index_Int_to_Str++] << 8) + (info_bytes[index_Int_to_Str++]));
-                                    temp_List.Add(item_Temp);
-                                    if (item_Temp > tempMax) { tempMax = item_Temp; }
-                                    if (item_Temp < tempMin) { tempMin = item_Temp; }
+                                    ushort item_CellVolt = (ushort)((info_bytes[infoIndex++] << 8) + (info_bytes[infoIndex++]));
+                                    cellVolt_List.Add(item_CellVolt);
+                                    if (item_CellVolt > cellVoltMax) { cellVoltMax = item_CellVolt; }
+                                    if (item_CellVolt < cellVoltMin) { cellVoltMin = item_CellVolt; }
                                 }
                                 catch { }
                             }
 
 
-                            ///电压
-                            int voltLength = (int)info_bytes[index_Int_to_Str++];
-                            List<ushort> volt_List = new List<ushort>();
-                            for (int j = 0; j < voltLength; j++)
+                            ///温度
+                            int temperatureCount = (int)info_bytes[infoIndex++];
+                            List<ushort> temperature_List = new List<ushort>();
+                            for (int j = 0; j < temperatureCount; j++)
                             {
-                                // Each cell voltage is two bytes, high byte first, with no scaling
+                                // Each temperature is two bytes, high byte first, with no scaling
                                 // at this point.
-                                ushort item_Volt = (ushort)((info_bytes[index_Int_to_Str++] << 8) + (info_bytes[index_Int_to_Str++]));
-                                volt_List.Add(item_Volt);
+                                ushort item_Temperature = (ushort)((info_bytes[infoIndex++] << 8) + (info_bytes[infoIndex++]));
+                                temperature_List.Add(item_Temperature);
                             }
 
                             ///电流
-                            double ele = ((info_bytes[index_Int_to_Str++] << 24) + (info_bytes[index_Int_to_Str++] << 16) + (info_bytes[index_Int_to_Str++] << 8) + (info_bytes[index_Int_to_Str++])) * 10d;
+                            double ele = ((info_bytes[infoIndex++] << 24) + (info_bytes[infoIndex++] << 16) + (info_bytes[infoIndex++] << 8) + (info_bytes[infoIndex++])) * 10d;
                             double ele_Round = Math.Round(ele * 0.001, 3);
 
                             ///总电压
-                            double tolV = (UInt32)((info_bytes[index_Int_to_Str++] << 24) + (info_bytes[index_Int_to_Str++] << 16) + (info_bytes[index_Int_to_Str++] << 8) + (info_bytes[index_Int_to_Str++]));
+                            double tolV = (UInt32)((info_bytes[infoIndex++] << 24) + (info_bytes[infoIndex++] << 16) + (info_bytes[infoIndex++] << 8) + (info_bytes[infoIndex++]));
                             double tolV_Round = Math.Round(tolV * 0.001, 3);
 
                             ///剩余容量
-                            ulong resCpy = (ulong)(((info_bytes[index_Int_to_Str++] << 24) + (info_bytes[index_Int_to_Str++] << 16) + (info_bytes[index_Int_to_Str++] << 8) + (info_bytes[index_Int_to_Str++])) * 10);
+                            ulong resCpy = (ulong)(((info_bytes[infoIndex++] << 24) + (info_bytes[infoIndex++] << 16) + (info_bytes[infoIndex++] << 8) + (info_bytes[infoIndex++])) * 10);
                             ///满充容量
-                            ulong fullCpy = (ulong)(((info_bytes[index_Int_to_Str++] << 24) + (info_bytes[index_Int_to_Str++] << 16) + (info_bytes[index_Int_to_Str++] << 8) + (info_bytes[index_Int_to_Str++])) * 10);
+                            ulong fullCpy = (ulong)(((info_bytes[infoIndex++] << 24) + (info_bytes[infoIndex++] << 16) + (info_bytes[infoIndex++] << 8) + (info_bytes[infoIndex++])) * 10);
 
                             ///告警
-                            byte gj1 = info_bytes[index_Int_to_Str++];
-                            byte gj2 = info_bytes[index_Int_to_Str++];
-                            byte gj3 = info_bytes[index_Int_to_Str++];
-                            byte gj4 = info_bytes[index_Int_to_Str++];
-                            byte gj5 = info_bytes[index_Int_to_Str++];
+                            byte statusByte1 = info_bytes[infoIndex++];
+                            byte statusByte2 = info_bytes[infoIndex++];
+                            byte statusByte3 = info_bytes[infoIndex++];
+                            byte statusByte4 = info_bytes[infoIndex++];
+                            byte statusByte5 = info_bytes[infoIndex++];
 
 
 
                             ///保护
-                            string bh_Str = "";
-                            string bh_Str_3 = "";
-                            string gz = "";
+                            string protectStr = "";
+                            string failureStr = "";
+                            string warningStr = "";
                             #region 解析每个BIT
                             ///保护状态一字节
-                            if ((gj1 & 0X01) == 0X01)
+                            if ((statusByte1 & 0X01) == 0X01)
                             {
-                                bh_Str += Translate.GetText(152, null) + ",";
+                                protectStr += Translate.GetText(152, null) + ",";
                             }
-                            if ((gj1 & 0X02) == 0X02)
+                            if ((statusByte1 & 0X02) == 0X02)
                             {
-                                bh_Str += Translate.GetText(153, null) + ",";
+                                protectStr += Translate.GetText(153, null) + ",";
                             }
-                            if ((gj1 & 0X04) == 0X04)
+                            if ((statusByte1 & 0X04) == 0X04)
                             {
-                                bh_Str += Translate.GetText(154, null) + ",";
+                                protectStr += Translate.GetText(154, null) + ",";
                             }
-                            if ((gj1 & 0X08) == 0X08)
+                            if ((statusByte1 & 0X08) == 0X08)
                             {
-                                bh_Str += Translate.GetText(155, null) + ",";
+                                protectStr += Translate.GetText(155, null) + ",";
                             }
-                            if ((gj1 & 0X10) == 0X10)
+                            if ((statusByte1 & 0X10) == 0X10)
                             {
-                                bh_Str += Translate.GetText(156, null) + ",";
+                                protectStr += Translate.GetText(156, null) + ",";
                             }
-                            if ((gj1 & 0X20) == 0X20)
+                            if ((statusByte1 & 0X20) == 0X20)
                             {
-                                bh_Str += Translate.GetText(157, null) + ",";
+                                protectStr += Translate.GetText(157, null) + ",";
                             }
-                            if ((gj1 & 0X40) == 0X40)
+                            if ((statusByte1 & 0X40) == 0X40)
                             {
-                                bh_Str += Translate.GetText(158, null) + ",";
+                                protectStr += Translate.GetText(158, null) + ",";
                             }
-                            if ((gj1 & 0X80) == 0X80)
+                            if ((statusByte1 & 0X80) == 0X80)
                             {
-                                bh_Str += Translate.GetText(158.1, null) + ",";
+                                protectStr += Translate.GetText(158.1, null) + ",";
                             }
 
                             ///保护状态二字节
-                            if ((gj2 & 0X01) == 0X01)
+                            if ((statusByte2 & 0X01) == 0X01)
                             {
-                                bh_Str += Translate.GetText(171.5, null) + ",";
+                                protectStr += Translate.GetText(171.5, null) + ",";
                             }
-                            if ((gj2 & 0X02) == 0X02)
+                            if ((statusByte2 & 0X02) == 0X02)
                             {
-                                bh_Str += Translate.GetText(171.4, null) + ",";
+                                protectStr += Translate.GetText(171.4, null) + ",";
                             }
-                            if ((gj2 & 0X04) == 0X04)
+                            if ((statusByte2 & 0X04) == 0X04)
                             {
-                                bh_Str += Translate.GetText(171.3, null) + ",";
+                                protectStr += Translate.GetText(171.3, null) + ",";
                             }
-                            if ((gj2 & 0X08) == 0X08)
+                            if ((statusByte2 & 0X08) == 0X08)
                             {
-                                bh_Str += Translate.GetText(171.2, null) + ",";
+                                protectStr += Translate.GetText(171.2, null) + ",";
                             }
-                            if ((gj2 & 0X10) == 0X10)
+                            if ((statusByte2 & 0X10) == 0X10)
                             {
-                                bh_Str += Translate.GetText(171.1, null) + ",";
+                                protectStr += Translate.GetText(171.1, null) + ",";
                             }
-                            if ((gj2 & 0X20) == 0X20)
+                            if ((statusByte2 & 0X20) == 0X20)
                             {
-                                bh_Str += Translate.GetText(172, null) + ",";
+                                protectStr += Translate.GetText(172, null) + ",";
                             }
-                            if ((gj2 & 0X40) == 0X40)
+                            if ((statusByte2 & 0X40) == 0X40)
                             {
-                                bh_Str += Translate.GetText(173, null) + ",";
+                                protectStr += Translate.GetText(173, null) + ",";
                             }
-                            if ((gj2 & 0X80) == 0X80)
+                            if ((statusByte2 & 0X80) == 0X80)
                             {
-                                bh_Str += Translate.GetText(173.1, null) + ",";
+                                protectStr += Translate.GetText(173.1, null) + ",";
                             }
 
 
                             ///第三字节
-                            if ((gj3 & 0X01) == 0X01)
+                            if ((statusByte3 & 0X01) == 0X01)
                             {
-                                bh_Str_3 += Translate.GetText(165, null) + ",";
+                                failureStr += Translate.GetText(165, null) + ",";
                             }
-                            if ((gj3 & 0X02) == 0X02)
+                            if ((statusByte3 & 0X02) == 0X02)
                             {
-                                bh_Str_3 += Translate.GetText(166, null) + ",";
+                                failureStr += Translate.GetText(166, null) + ",";
                             }
-                            if ((gj3 & 0X04) == 0X04)
+                            if ((statusByte3 & 0X04) == 0X04)
                             {
-                                bh_Str_3 += Translate.GetText(167, null) + ",";
+                                failureStr += Translate.GetText(167, null) + ",";
                             }
                             // Bit 0x08 of the third byte is never tested, so that bit sets no
                             // text.
-                            if ((gj3 & 0X10) == 0X10)
+                            if ((statusByte3 & 0X10) == 0X10)
                             {
-                                bh_Str_3 += Translate.GetText(168, null) + ",";
+                                failureStr += Translate.GetText(168, null) + ",";
                             }
-                            if ((gj3 & 0X20) == 0X20)
+                            if ((statusByte3 & 0X20) == 0X20)
                             {
-                                bh_Str_3 += Translate.GetText(169, null) + ",";
+                                failureStr += Translate.GetText(169, null) + ",";
                             }
-                            if ((gj3 & 0X40) == 0X40)
+                            if ((statusByte3 & 0X40) == 0X40)
                             {
-                                bh_Str_3 += Translate.GetText(170, null) + ",";
+                                failureStr += Translate.GetText(170, null) + ",";
                             }
-                            if ((gj3 & 0X80) == 0X80)
+                            if ((statusByte3 & 0X80) == 0X80)
                             {
-                                bh_Str_3 += Translate.GetText(171, null) + ",";
+                                failureStr += Translate.GetText(171, null) + ",";
                             }
 
                             ///第四字节
-                            if ((gj4 & 0X01) == 0X01)
+                            if ((statusByte4 & 0X01) == 0X01)
                             {
-                                gz += Translate.GetText(159, null) + ",";
+                                warningStr += Translate.GetText(159, null) + ",";
                             }
-                            if ((gj4 & 0X02) == 0X02)
+                            if ((statusByte4 & 0X02) == 0X02)
                             {
-                                gz += Translate.GetText(160, null) + ",";
+                                warningStr += Translate.GetText(160, null) + ",";
                             }
-                            if ((gj4 & 0X04) == 0X04)
+                            if ((statusByte4 & 0X04) == 0X04)
                             {
-                                gz += Translate.GetText(161, null) + ",";
+                                warningStr += Translate.GetText(161, null) + ",";
                             }
-                            if ((gj4 & 0X08) == 0X08)
+                            if ((statusByte4 & 0X08) == 0X08)
                             {
-                                gz += Translate.GetText(162, null) + ",";
+                                warningStr += Translate.GetText(162, null) + ",";
                             }
-                            if ((gj4 & 0X10) == 0X10)
+                            if ((statusByte4 & 0X10) == 0X10)
                             {
-                                gz += Translate.GetText(164, null) + ",";
+                                warningStr += Translate.GetText(164, null) + ",";
                             }
-                            if ((gj4 & 0X20) == 0X20)
+                            if ((statusByte4 & 0X20) == 0X20)
                             {
-                                gz += Translate.GetText(164.1, null) + ",";
+                                warningStr += Translate.GetText(164.1, null) + ",";
                             }
-                            if ((gj4 & 0X40) == 0X40)
+                            if ((statusByte4 & 0X40) == 0X40)
                             {
-                                gz += Translate.GetText(164.2, null) + ",";
+                                warningStr += Translate.GetText(164.2, null) + ",";
                             }
-                            if ((gj4 & 0X80) == 0X80)
+                            if ((statusByte4 & 0X80) == 0X80)
                             {
-                                gz += Translate.GetText(164.3, null) + ",";
+                                warningStr += Translate.GetText(164.3, null) + ",";
                             }
 
                             ///第五字节
-                            if ((gj5 & 0X01) == 0X01)
+                            if ((statusByte5 & 0X01) == 0X01)
                             {
-                                gz += Translate.GetText(164.5, null) + ",";
+                                warningStr += Translate.GetText(164.5, null) + ",";
                             }
-                            if ((gj5 & 0X02) == 0X02)
+                            if ((statusByte5 & 0X02) == 0X02)
                             {
-                                gz += Translate.GetText(164.6, null) + ",";
+                                warningStr += Translate.GetText(164.6, null) + ",";
                             }
-                            if ((gj5 & 0X04) == 0X04)
+                            if ((statusByte5 & 0X04) == 0X04)
                             {
-                                gz += Translate.GetText(164.7, null) + ",";
+                                warningStr += Translate.GetText(164.7, null) + ",";
                             }
-                            if ((gj5 & 0X08) == 0X08)
+                            if ((statusByte5 & 0X08) == 0X08)
                             {
-                                gz += Translate.GetText(164.8, null) + ",";
+                                warningStr += Translate.GetText(164.8, null) + ",";
                             }
-                            if ((gj5 & 0X10) == 0X10)
+                            if ((statusByte5 & 0X10) == 0X10)
                             {
-                                gz += Translate.GetText(164.9, null) + ",";
+                                warningStr += Translate.GetText(164.9, null) + ",";
                             }
-                            if ((gj5 & 0X20) == 0X20)
+                            if ((statusByte5 & 0X20) == 0X20)
                             {
-                                gz += Translate.GetText(164.11, null) + ",";
+                                warningStr += Translate.GetText(164.11, null) + ",";
                             }
-                            if ((gj5 & 0X40) == 0X40)
+                            if ((statusByte5 & 0X40) == 0X40)
                             {
-                                gz += Translate.GetText(164.12, null) + ",";
+                                warningStr += Translate.GetText(164.12, null) + ",";
                             }
-                            if ((gj5 & 0X80) == 0X80)
+                            if ((statusByte5 & 0X80) == 0X80)
                             {
-                                gz += Translate.GetText(164.13, null) + ",";
+                                warningStr += Translate.GetText(164.13, null) + ",";
                             }
                             #endregion
 
                             // Each flag adds a trailing comma; doubled commas, which can come from
                             // an empty translation, are folded and the last comma is trimmed.
-                            if (!string.IsNullOrEmpty(bh_Str))
+                            if (!string.IsNullOrEmpty(protectStr))
                             {
-                                bh_Str = bh_Str.Replace(",,", ",").TrimEnd(new char[] { ',' });
+                                protectStr = protectStr.Replace(",,", ",").TrimEnd(new char[] { ',' });
                             }
-                            if (!string.IsNullOrEmpty(bh_Str_3))
+                            if (!string.IsNullOrEmpty(failureStr))
                             {
-                                bh_Str_3 = bh_Str_3.Replace(",,", ",").TrimEnd(new char[] { ',' });
+                                failureStr = failureStr.Replace(",,", ",").TrimEnd(new char[] { ',' });
                             }
-                            if (!string.IsNullOrEmpty(gz))
+                            if (!string.IsNullOrEmpty(warningStr))
                             {
-                                gz = gz.Replace(",,", ",").TrimEnd(new char[] { ',' });
+                                warningStr = warningStr.Replace(",,", ",").TrimEnd(new char[] { ',' });
                             }
 
                             // An empty list is shown as the "none" text rather than as a blank
                             // cell.
-                            if (String.IsNullOrEmpty(bh_Str)) bh_Str = Translate.GetText(74, "无");
-                            if (String.IsNullOrEmpty(bh_Str_3)) bh_Str_3 = Translate.GetText(74, "无");
-                            if (String.IsNullOrEmpty(gz)) gz = Translate.GetText(74, "无");
+                            if (String.IsNullOrEmpty(protectStr)) protectStr = Translate.GetText(74, "无");
+                            if (String.IsNullOrEmpty(failureStr)) failureStr = Translate.GetText(74, "无");
+                            if (String.IsNullOrEmpty(warningStr)) warningStr = Translate.GetText(74, "无");
 
-                            this.SetDataGridView(dt, temp_List, tempMax, tempMin, volt_List, ele_Round, tolV_Round
-                                , resCpy, fullCpy, bh_Str, bh_Str_3, gz);
+                            this.SetDataGridView(dt, cellVolt_List, cellVoltMax, cellVoltMin, temperature_List, ele_Round, tolV_Round
+                                , resCpy, fullCpy, protectStr, failureStr, warningStr);
 
                             return HistoryResult.Ok;
                         }

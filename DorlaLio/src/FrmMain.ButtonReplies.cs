@@ -37,18 +37,18 @@ namespace DorlaLio
                     #region 返回帧数据解析
 
                     //备份返回帧的数据域
-                    string tempMode = Encoding.ASCII.GetString(md.FrameData, 13, md.FrameData.Length - 18);
+                    string dataHex = Encoding.ASCII.GetString(md.FrameData, 13, md.FrameData.Length - 18);
                     // The data field starts at frame offset 13 and excludes 18 characters in all:
                     // 13 in front and 5 at the end. It is ASCII hex, two characters per byte. For
                     // example "01F4" becomes { 0x01, 0xF4 }. An odd trailing character is dropped
                     // by the division by two.
-                    byte[] tempByte = new byte[tempMode.Length / 2];
-                    for (int m = 0; m < tempMode.Length / 2; m++)
+                    byte[] tempByte = new byte[dataHex.Length / 2];
+                    for (int m = 0; m < dataHex.Length / 2; m++)
                     {
                         // A character pair that is not valid hex throws. The empty catch at the
                         // end then swallows it, so no message or request status is set for this
                         // reply.
-                        tempByte[m] = Byte.Parse(tempMode.Substring(2 * m, 2), System.Globalization.NumberStyles.HexNumber);
+                        tempByte[m] = Byte.Parse(dataHex.Substring(2 * m, 2), System.Globalization.NumberStyles.HexNumber);
                     }
 
                     // Decoding runs only when the status byte is zero, or 4 on the optional
@@ -250,23 +250,23 @@ namespace DorlaLio
                                 // The layout is 1 enable byte, three 2-byte values and 1
                                 // hysteresis byte, which is 8 bytes. A shorter reply throws on
                                 // index and leaves the request status unchanged.
-                                int upDcIndex = 0;
+                                int index = 0;
                                 //下限
-                                var lrEnable = tempByte[upDcIndex++] != 0;
+                                var lrEnable = tempByte[index++] != 0;
                                 MyInvokeSet.SetCheckBox(checkBox1, lrEnable);
                                 // The threshold is two bytes, most significant first, in
                                 // thousandths shown with two decimals. For example 0x0CE4 is 3300
                                 // and shows "3.30".
-                                ushort lrV = (ushort)((tempByte[upDcIndex++] << 8) + tempByte[upDcIndex++]);
+                                ushort lrV = (ushort)((tempByte[index++] << 8) + tempByte[index++]);
                                 MyInvokeSet.SetComboBoxTxt(parameterText_1, (lrV / 1000d).ToString("f2"));
                                 //告警下限后回迟值
-                                ushort lrChiV = (ushort)((tempByte[upDcIndex++] << 8) + tempByte[upDcIndex++]);
+                                ushort lrChiV = (ushort)((tempByte[index++] << 8) + tempByte[index++]);
                                 MyInvokeSet.SetComboBoxTxt(parameterText_2, (lrChiV / 1000d).ToString("f2"));
                                 //保护下限
-                                ushort lrBHV = (ushort)((tempByte[upDcIndex++] << 8) + tempByte[upDcIndex++]);
+                                ushort lrBHV = (ushort)((tempByte[index++] << 8) + tempByte[index++]);
                                 MyInvokeSet.SetComboBoxTxt(parameterText_3, (lrBHV / 1000d).ToString("f2"));
                                 //保护下限后回迟
-                                byte lrBHChiV = tempByte[upDcIndex++];
+                                byte lrBHChiV = tempByte[index++];
                                 // The last byte is in units of 100. For example 5 shows "500".
                                 MyInvokeSet.SetComboBoxTxt(parameterText_4, (lrBHChiV * 100).ToString());
                                 _paramsFinishedCount++;
@@ -287,20 +287,20 @@ namespace DorlaLio
                         case 0xC2:
                             if (rTurn == 0)
                             {
-                                int upDcIndex = 0;
+                                int index = 0;
                                 //下限
-                                var lrEnable = tempByte[upDcIndex++] != 0;
+                                var lrEnable = tempByte[index++] != 0;
                                 MyInvokeSet.SetCheckBox(checkBox3, lrEnable);
-                                ushort lrV = (ushort)((tempByte[upDcIndex++] << 8) + tempByte[upDcIndex++]);
+                                ushort lrV = (ushort)((tempByte[index++] << 8) + tempByte[index++]);
                                 MyInvokeSet.SetComboBoxTxt(parameterText_9, (lrV / 1000d).ToString("f2"));
                                 //告警下限后回迟值
-                                ushort lrChiV = (ushort)((tempByte[upDcIndex++] << 8) + tempByte[upDcIndex++]);
+                                ushort lrChiV = (ushort)((tempByte[index++] << 8) + tempByte[index++]);
                                 MyInvokeSet.SetComboBoxTxt(parameterText_10, (lrChiV / 1000d).ToString("f2"));
                                 //保护下限
-                                ushort lrBHV = (ushort)((tempByte[upDcIndex++] << 8) + tempByte[upDcIndex++]);
+                                ushort lrBHV = (ushort)((tempByte[index++] << 8) + tempByte[index++]);
                                 MyInvokeSet.SetComboBoxTxt(parameterText_11, (lrBHV / 1000d).ToString("f2"));
                                 //保护下限后回迟
-                                byte lrBHChiV = tempByte[upDcIndex++];
+                                byte lrBHChiV = tempByte[index++];
                                 MyInvokeSet.SetComboBoxTxt(parameterText_12, (lrBHChiV * 100).ToString());
                                 _paramsFinishedCount++;
                                 int progress = _paramsFinishedCount * 100 / _paramsTotalCount;

@@ -67,7 +67,7 @@ namespace DorlaLio
 
         private delegate void GetTableNames_CallBack();
 
-        private delegate void LabelVisibleCallback(Label label, bool bl);
+        private delegate void LabelOnOffCallback(Label label, bool isOn);
 
         private delegate void MonitorOnOff_CallBack();
 
@@ -83,7 +83,7 @@ namespace DorlaLio
         /// texts.
         /// </summary>
         private delegate void SetDataGridView_Callback(string time, List<ushort> cells, ushort maxCell, ushort minCell,
-            List<ushort> temps, double current, double packVoltage, ulong spareCapacity, ulong fullCapacity, string aegis, string fault, string alarm);
+            List<ushort> temps, double current, double packVoltage, ulong spareCapacity, ulong fullCapacity, string protection, string fault, string alarm);
 
         private delegate void SetProgressBarXColorCb(DevComponents.DotNetBar.Controls.ProgressBarX barx, System.Drawing.Color color);
     }

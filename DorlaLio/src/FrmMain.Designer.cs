@@ -1718,7 +1718,7 @@ namespace DorlaLio
             // 
             // 事件
             // 
-            this.Load += this.Form1_Load;
+            this.Load += this.FrmMain_Load;
             this.MySerialPort.DataReceived += this.SerialPort_DataReceived;
             this.tableLayoutPanel37.MouseDown += this.ControlMouseDown;
             this.tabControl1.SelectedIndexChanged += this.tabControl1_SelectedIndexChanged;
@@ -1800,7 +1800,7 @@ namespace DorlaLio
             this.button29.Click += this.button29_Click;
             this.button22.Click += this.ExportParams;
             this.button23.Click += this.ImportParams;
-            this.button25.Click += this.ResetToDefaut_Click;
+            this.button25.Click += this.ResetToDefault_Click;
             this.button30.Click += this.btnExportHistory_Click;
             this.btnDeletetb.Click += this.btnDeletetb_Click;
             this.lstTableNames.DoubleClick += this.lstTableNames_DoubleClick;

@@ -32,7 +32,7 @@ namespace DorlaLio
 {
     public partial class FrmMain : Form
     {
-        private void DataGridViewAddRow(string time, List<ushort> cells, ushort maxCell, ushort minCell, List<ushort> temps, double current, double packVoltage, ulong spareCapacity, ulong fullCapacity, string aegis, string fault, string alarm)
+        private void DataGridViewAddRow(string time, List<ushort> cells, ushort maxCell, ushort minCell, List<ushort> temps, double current, double packVoltage, ulong spareCapacity, ulong fullCapacity, string protection, string fault, string alarm)
         {
             var cellIndex = 0;
             var index = dataGridView1.Rows.Add();
@@ -48,7 +48,7 @@ namespace DorlaLio
             dataGridView1.Rows[index].Cells[cellIndex++].Value = maxCell;
             dataGridView1.Rows[index].Cells[cellIndex++].Value = minCell;
             dataGridView1.Rows[index].Cells[cellIndex++].Value = alarm;
-            dataGridView1.Rows[index].Cells[cellIndex++].Value = aegis;
+            dataGridView1.Rows[index].Cells[cellIndex++].Value = protection;
             dataGridView1.Rows[index].Cells[cellIndex++].Value = fault;
             foreach (var cellVoltage in cells)
             {
@@ -459,7 +459,7 @@ namespace DorlaLio
             };
             var result = filer.ShowDialog(this);
             if (result != DialogResult.OK) return;
-            var threadPool = new Thread(_ =>
+            var importThread = new Thread(_ =>
             {
                 try
                 {
@@ -474,9 +474,9 @@ namespace DorlaLio
                     {
                         // "//Param" finds Param elements at any depth, not only the ones directly
                         // under the root.
-                        var APPInCluNode = rootNode.SelectNodes("//Param");
-                        if (APPInCluNode != null)
-                            foreach (XmlNode node in APPInCluNode)
+                        var paramNodes = rootNode.SelectNodes("//Param");
+                        if (paramNodes != null)
+                            foreach (XmlNode node in paramNodes)
                             {
                                 // A Param without an Index attribute makes the indexer return null
                                 // and throws here; the catch below shows the failure.
@@ -505,7 +505,7 @@ namespace DorlaLio
                     MsgFrmClose(300);
                 }
             });
-            threadPool.Start();
+            importThread.Start();
         }
         //手动开、关按钮
         private void OpenOrClosePort_ByBtn(object sender, EventArgs e)
@@ -525,14 +525,14 @@ namespace DorlaLio
             }
             else
             {
-                byte contollerIndex;
+                byte controllerIndex;
                 // The communication status of all 16 controller addresses is reset before the port
                 // is opened or closed.
-                for (contollerIndex = 0; contollerIndex < 16; contollerIndex++)
+                for (controllerIndex = 0; controllerIndex < 16; controllerIndex++)
                 {
-                    UiMonitorDic[contollerIndex].CommStatus = EnumObj.Communication.None;
+                    UiMonitorDic[controllerIndex].CommStatus = EnumObj.Communication.None;
                 }
-                var propertyErrorInfo = "";
+                var errorInfo = "";
                 // The button text is checked too, so the port is still treated as open, and
                 // closing still runs, when it has already dropped without the UI noticing.
                 if (MySerialPort.IsOpen || btnOpenOrClose.Text == Translate.GetText(2, "关闭串口"))
@@ -552,9 +552,9 @@ namespace DorlaLio
                 }
                 else
                 {
-                    // When opening fails, COM_Open fills propertyErrorInfo, and this text is shown
+                    // When opening fails, COM_Open fills errorInfo, and this text is shown
                     // after the general failure message.
-                    if (COM_Open(ref propertyErrorInfo))
+                    if (COM_Open(ref errorInfo))
                     {
                         Translate.GetText(2, "关闭串口", btnOpenOrClose);
 
@@ -565,7 +565,7 @@ namespace DorlaLio
                     else
                     {
                         var failed = Translate.GetText(65, "操作失败");
-                        MsgFrmShowAndCloseByThread(EnumObj.ImageName.Warning, $"{failed}\r\n{propertyErrorInfo}", 1900);
+                        MsgFrmShowAndCloseByThread(EnumObj.ImageName.Warning, $"{failed}\r\n{errorInfo}", 1900);
                     }
                 }
             }
@@ -599,7 +599,7 @@ namespace DorlaLio
             if ((button2.Tag?.ToString() ?? "") == "OFF")
             {
                 var data = new byte[1];
-                ThreadPool.QueueUserWorkItem(_ => ControlerSendCmd(0x89, Display_addr, data));
+                ThreadPool.QueueUserWorkItem(_ => ControllerSendCmd(0x89, Display_addr, data));
                 Thread.Sleep(1);
             }
             else
@@ -607,7 +607,7 @@ namespace DorlaLio
                 var data = new byte[1];
                 data[0] = 0x01;
 
-                ThreadPool.QueueUserWorkItem(_ => ControlerSendCmd(0x89, Display_addr, data));
+                ThreadPool.QueueUserWorkItem(_ => ControllerSendCmd(0x89, Display_addr, data));
                 Thread.Sleep(1);
             }
 
@@ -618,7 +618,7 @@ namespace DorlaLio
             if ((button3.Tag?.ToString() ?? "").StartsWith("OFF"))
             {
                 var data = new byte[1];
-                ThreadPool.QueueUserWorkItem(_ => ControlerSendCmd(0x8A, Display_addr, data));
+                ThreadPool.QueueUserWorkItem(_ => ControllerSendCmd(0x8A, Display_addr, data));
                 Thread.Sleep(1);
             }
             else
@@ -626,7 +626,7 @@ namespace DorlaLio
                 var data = new byte[1];
                 data[0] = 0x01;
 
-                ThreadPool.QueueUserWorkItem(_ => ControlerSendCmd(0x8A, Display_addr, data));
+                ThreadPool.QueueUserWorkItem(_ => ControllerSendCmd(0x8A, Display_addr, data));
             }
         }
         //主光伏控制
@@ -638,14 +638,14 @@ namespace DorlaLio
             {
                 var data = new byte[1];
                 data[0] = 0x0D;
-                ThreadPool.QueueUserWorkItem(_ => ControlerSendCmd(0x88, Display_addr, data));
+                ThreadPool.QueueUserWorkItem(_ => ControllerSendCmd(0x88, Display_addr, data));
                 Thread.Sleep(1);
             }
             else
             {
                 var data = new byte[1];
                 data[0] = 0x0C;
-                ThreadPool.QueueUserWorkItem(_ => ControlerSendCmd(0x88, Display_addr, data));
+                ThreadPool.QueueUserWorkItem(_ => ControllerSendCmd(0x88, Display_addr, data));
                 Thread.Sleep(1);
             }
         }
@@ -657,14 +657,14 @@ namespace DorlaLio
             {
                 var data = new byte[1];
                 data[0] = 0x0A;
-                ThreadPool.QueueUserWorkItem(_ => ControlerSendCmd(0x88, Display_addr, data));
+                ThreadPool.QueueUserWorkItem(_ => ControllerSendCmd(0x88, Display_addr, data));
                 Thread.Sleep(1);
             }
             else
             {
                 var data = new byte[1];
                 data[0] = 0x0B;
-                ThreadPool.QueueUserWorkItem(_ => ControlerSendCmd(0x88, Display_addr, data));
+                ThreadPool.QueueUserWorkItem(_ => ControllerSendCmd(0x88, Display_addr, data));
                 Thread.Sleep(1);
             }
         }
@@ -677,14 +677,14 @@ namespace DorlaLio
             {
                 var data = new byte[1];
                 data[0] = 0x06;
-                ThreadPool.QueueUserWorkItem(_ => ControlerSendCmd(0x88, Display_addr, data));
+                ThreadPool.QueueUserWorkItem(_ => ControllerSendCmd(0x88, Display_addr, data));
                 Thread.Sleep(1);
             }
             else
             {
                 var data = new byte[1];
                 data[0] = 0x07;
-                ThreadPool.QueueUserWorkItem(_ => ControlerSendCmd(0x88, Display_addr, data));
+                ThreadPool.QueueUserWorkItem(_ => ControllerSendCmd(0x88, Display_addr, data));
                 Thread.Sleep(1);
             }
         }
@@ -695,15 +695,15 @@ namespace DorlaLio
             // The mains command always sends 0x01, whatever state the button shows.
             var data = new byte[1];
             data[0] = 0x01;
-            ThreadPool.QueueUserWorkItem(_ => ControlerSendCmd(0x8B, Display_addr, data));
+            ThreadPool.QueueUserWorkItem(_ => ControllerSendCmd(0x8B, Display_addr, data));
             Thread.Sleep(1);
         }
         /// <summary>
-        /// History_P_C switches history reading between running and paused. Running pauses
+        /// History_PauseOrContinue switches history reading between running and paused. Running pauses
         /// monitoring and sets History_PauseEvent so the reader continues. Pausing resets the event
         /// and lets monitoring continue.
         /// </summary>
-        private void History_P_C()
+        private void History_PauseOrContinue()
         {
             if (_isHistoryPaused)
             {
@@ -733,7 +733,7 @@ namespace DorlaLio
         //暂停  继续
         private void button13_Click(object sender, EventArgs e)
         {
-            History_P_C();
+            History_PauseOrContinue();
         }
 
         //写入时间

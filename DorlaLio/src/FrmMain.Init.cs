@@ -54,7 +54,7 @@ namespace DorlaLio
         /// <summary>
         /// “历史数据”页中 ，读历史点击按钮后，将生成的命令存入这里
         /// </summary>
-        public readonly Queue<Model> ModelQue_History_BytBtn = new Queue<Model>();
+        public readonly Queue<Model> ModelQue_History_ByBtn = new Queue<Model>();
 
         /// <summary>
         /// 自动查询时，将当前命令存入此队列。
@@ -210,7 +210,7 @@ namespace DorlaLio
         /// 实时数据入库时,表名
         /// 自动入库与手动入库时的表名。
         /// </summary>
-        private string _atuoSaveTableName = null;
+        private string _autoSaveTableName = null;
 
         /// <summary>
         /// 发生错误标志
@@ -289,7 +289,7 @@ namespace DorlaLio
 
             tabControl1.DrawMode = TabDrawMode.OwnerDrawFixed;
             tabControl1.DrawItem += TabControl_Draw;
-            FormClosing += Form1_FormClosing;
+            FormClosing += FrmMain_FormClosing;
             ushort hisMaxValue;
             // A missing or non-numeric HistoryMax setting, or one outside 0 to 65535, falls back
             // to 65535, the largest ushort.
@@ -302,7 +302,7 @@ namespace DorlaLio
             PermissionSet();
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void FrmMain_Load(object sender, EventArgs e)
         {
             PageIndex_Button.Add(1, Btn1);
             PageIndex_Button.Add(2, Btn2);
@@ -424,7 +424,7 @@ namespace DorlaLio
             }
         }
 
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void FrmMain_FormClosing(object sender, FormClosingEventArgs e)
         {
             Application.ExitThread();
             // Closing the main window ends the whole process immediately, so background timers and

@@ -38,7 +38,7 @@ namespace DorlaLio
                     Translate.GetText(3, "启动监控", prBar); //进度条显示“启动监控”
                     Translate.GetText(4, "停止监控", btnListen); //按钮显示“停止监控”
                     btnListen.ForeColor = Color.Black;
-                    CommStausReset();
+                    CommStatusReset();
 
                     // The pause events are released only after the status and UI are reset, so the
                     // polling thread starts from a cleared state.
@@ -390,12 +390,12 @@ namespace DorlaLio
                 //跳过多组的参数或者2支路不填写得参数
                 if ((i >= 47 && i <= 52 && !tableLayoutPanel26.Visible) || (i >= 44 && i <= 46 && !tableLayoutPanel24.Visible)) continue;
 
-                string cmbxNname = "parameterText_" + i;
-                ParamsControlGroup item = SysParams.FindLast(p => p.Param_TextBoxX.Name == cmbxNname);
+                string textBoxName = "parameterText_" + i;
+                ParamsControlGroup item = SysParams.FindLast(p => p.Param_TextBoxX.Name == textBoxName);
                 // A name with no control group, or with no matching control on the tab, is skipped
                 // and does not count as a failure.
                 if (item == null) continue;
-                Control[] controls = tabpgParamsSetting.Controls.Find(cmbxNname, true);
+                Control[] controls = tabpgParamsSetting.Controls.Find(textBoxName, true);
                 if (controls.Length < 1) continue;
                 TextBoxX tb = controls[0] as TextBoxX;
                 // Every box is checked without stopping at the first failure, so CheckInput can

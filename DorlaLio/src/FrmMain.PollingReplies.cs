@@ -46,8 +46,8 @@ namespace DorlaLio
                 byte retc = byte.Parse(Encoding.ASCII.GetString(md.FrameData, 7, 2), System.Globalization.NumberStyles.HexNumber);
                 // The length field is four ASCII hex characters at offset 9. Only its low 12 bits
                 // hold the length, and the high nibble is masked off.
-                ushort lenStr = ushort.Parse(Encoding.ASCII.GetString(md.FrameData, 9, 4), System.Globalization.NumberStyles.HexNumber);
-                int lenInt = lenStr & 0x0FFF;//含校验和
+                ushort lenField = ushort.Parse(Encoding.ASCII.GetString(md.FrameData, 9, 4), System.Globalization.NumberStyles.HexNumber);
+                int lenInt = lenField & 0x0FFF;//含校验和
                 if (retc != 0)//命令不正常
                 {
                     if (md.Cmd == 0x11)//无此协议
@@ -69,15 +69,15 @@ namespace DorlaLio
                 }
                 // The payload is what remains after the 13 header characters and the last 5
                 // characters of the frame. The tail is never decoded here.
-                string backQ = Encoding.ASCII.GetString(md.FrameData, 13, md.FrameData.Length - 18);
+                string dataHex = Encoding.ASCII.GetString(md.FrameData, 13, md.FrameData.Length - 18);
                 // Each pair of hex characters becomes one byte, so 40 characters give 20 bytes. An
                 // odd trailing character is dropped.
-                byte[] val = new byte[(backQ.Length / 2)];
-                for (int i = 0; i < backQ.Length / 2; i++)
+                byte[] val = new byte[(dataHex.Length / 2)];
+                for (int i = 0; i < dataHex.Length / 2; i++)
                 {
                     // One bad hex pair marks the whole request as Error and abandons the frame, so
                     // nothing partly decoded is stored.
-                    try { val[i] = byte.Parse(backQ.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber); }
+                    try { val[i] = byte.Parse(dataHex.Substring(i * 2, 2), System.Globalization.NumberStyles.HexNumber); }
                     catch (Exception) { SerialPort_Info.RecStatus = SH_Entities.EnumObj.RequestStatus.Error; return; }
                 }
                 switch (md.Cmd)
@@ -126,8 +126,8 @@ namespace DorlaLio
                     case 0xb1://读BMS的SN
                         // The first 30 payload bytes are the BMS serial. A shorter payload throws
                         // and is dropped by the outer catch.
-                        string ss = Encoding.ASCII.GetString(val, 0, 30).Replace("\0", "").Replace(" ", "");
-                        _monitorCache.BmsSn = ss;
+                        string bmsSn = Encoding.ASCII.GetString(val, 0, 30).Replace("\0", "").Replace(" ", "");
+                        _monitorCache.BmsSn = bmsSn;
 
                         string packSn = "";
                         // Whatever follows the 30 bytes is the pack serial. With exactly 30 bytes
@@ -145,92 +145,92 @@ namespace DorlaLio
                         // Analog layout: val[1] is the pack address and val[2] is the cell count
                         // N. N big-endian 16-bit cell voltages start at val[3]. For N = 16 the
                         // cells fill val[3..34] and the temperature count sits at val[35].
-                        int vobj = val[1];
+                        int analogPackAddr = val[1];
                         int vBCount = 0;
                         // The dictionary is rebuilt on every analog frame, so it only ever holds
                         // the pack that answered last.
                         _analogDic = new Dictionary<int, SH_Entities.AnalogPack>();
-                        if (!_analogDic.ContainsKey(vobj))
+                        if (!_analogDic.ContainsKey(analogPackAddr))
                         {
-                            _analogDic.Add(vobj, new SH_Entities.AnalogPack());
+                            _analogDic.Add(analogPackAddr, new SH_Entities.AnalogPack());
                         }
                         vBCount = val[2];
-                        _analogDic[vobj].C_Count = vBCount;
+                        _analogDic[analogPackAddr].C_Count = vBCount;
                         for (int i = 1; i <= vBCount; i++)
                         {
                             int volt = (val[3 + 2 * (i - 1)] << 8) + val[3 + 2 * (i - 1) + 1];
-                            if (_analogDic[vobj].Volts_Dic.ContainsKey(i))
+                            if (_analogDic[analogPackAddr].Volts_Dic.ContainsKey(i))
                             {
-                                _analogDic[vobj].Volts_Dic[i] = volt;
+                                _analogDic[analogPackAddr].Volts_Dic[i] = volt;
                             }
                             else
                             {
-                                _analogDic[vobj].Volts_Dic.Add(i, volt);
+                                _analogDic[analogPackAddr].Volts_Dic.Add(i, volt);
                             }
                         }
                         // The temperature count includes the last two readings, which are the MOS
                         // and environment sensors. That is why T_Count is two less.
                         int vTCount = val[3 + 2 * vBCount];
-                        _analogDic[vobj].T_Count = vTCount - 2;
+                        _analogDic[analogPackAddr].T_Count = vTCount - 2;
                         for (int i = 1; i <= vTCount; i++)
                         {
                             int temp = (val[3 + 2 * vBCount + 1 + 2 * (i - 1)] << 8) + val[3 + 2 * vBCount + 1 + 2 * (i - 1) + 1];
                             // Temperatures arrive in 0.1 K with a 2730 offset. A raw 2980 gives
                             // (2980 - 2730) * 0.1 = 25.0 °C.
-                            double val_double = Math.Round(((temp - 2730) * 0.1), 2);//K到摄氏度
+                            double celsius = Math.Round(((temp - 2730) * 0.1), 2);//K到摄氏度
                             // The last reading is the environment sensor and the one before it is
                             // the MOS sensor. A raw 0x8000 marks a sensor that is not fitted, and
                             // its value becomes null.
                             if (i == vTCount)
                             {
                                 bool has = temp != 0x8000;
-                                _analogDic[vobj].Has_EnvT = has;
-                                _analogDic[vobj].EnvT = has ? (double?)val_double : null;
+                                _analogDic[analogPackAddr].Has_EnvT = has;
+                                _analogDic[analogPackAddr].EnvT = has ? (double?)celsius : null;
                             }
                             else if (i == vTCount - 1)
                             {
                                 bool has = temp != 0x8000;
-                                _analogDic[vobj].Has_MosT = has;
-                                _analogDic[vobj].MosT = has ? (double?)val_double : null;
+                                _analogDic[analogPackAddr].Has_MosT = has;
+                                _analogDic[analogPackAddr].MosT = has ? (double?)celsius : null;
                             }
                             else
                             {
                                 // Only readings before the last two are cell temperatures, keyed
                                 // from 1.
-                                if (_analogDic[vobj].Temperatures_Dic.ContainsKey(i))
+                                if (_analogDic[analogPackAddr].Temperatures_Dic.ContainsKey(i))
                                 {
-                                    _analogDic[vobj].Temperatures_Dic[i] = val_double;
+                                    _analogDic[analogPackAddr].Temperatures_Dic[i] = celsius;
                                 }
                                 else
                                 {
-                                    _analogDic[vobj].Temperatures_Dic.Add(i, val_double);
+                                    _analogDic[analogPackAddr].Temperatures_Dic.Add(i, celsius);
                                 }
                             }
                         }
                         // Current is a 4-byte big-endian signed value in 0.01 A, positive while
                         // charging. 0xFFFFFF9C is -100, which gives -1.00 A of discharge.
                         int curr = (val[3 + 2 * vBCount + 1 + 2 * vTCount] << 24) + (val[3 + 2 * vBCount + 1 + 2 * vTCount + 1] << 16) + (val[3 + 2 * vBCount + 1 + 2 * vTCount + 2] << 8) + val[3 + 2 * vBCount + 1 + 2 * vTCount + 3];//正充负放 ，除以100为真实值
-                        _analogDic[vobj].Curr = curr * 0.01;
+                        _analogDic[analogPackAddr].Curr = curr * 0.01;
                         // Pack voltage is a 4-byte big-endian unsigned value in mV. 52000 gives
                         // 52.000 V.
                         uint packVolt = (uint)((val[3 + 2 * vBCount + 1 + 2 * vTCount + 4] << 24) + (val[3 + 2 * vBCount + 1 + 2 * vTCount + 5] << 16) + (val[3 + 2 * vBCount + 1 + 2 * vTCount + 6] << 8) + val[3 + 2 * vBCount + 1 + 2 * vTCount + 7]);
-                        _analogDic[vobj].TotalVolt = packVolt * 0.001;
+                        _analogDic[analogPackAddr].TotalVolt = packVolt * 0.001;
 
                         uint vRCC = (uint)((val[3 + 2 * vBCount + 1 + 2 * vTCount + 8] << 24) + (val[3 + 2 * vBCount + 1 + 2 * vTCount + 9] << 16) + (val[3 + 2 * vBCount + 1 + 2 * vTCount + 10] << 8) + val[3 + 2 * vBCount + 1 + 2 * vTCount + 11]);//剩余容量,10mAH
                         // Capacities arrive in units of 10 mAh and are stored in mAh, so 1000
                         // becomes 10000 mAh.
-                        _analogDic[vobj].Rcc = vRCC * 10u;
+                        _analogDic[analogPackAddr].Rcc = vRCC * 10u;
                         // This byte sits between the remaining and full capacity fields and is
                         // read but not stored.
                         byte Zero = val[3 + 2 * vBCount + 1 + 2 * vTCount + 12];
                         uint vFCC = (uint)((val[3 + 2 * vBCount + 1 + 2 * vTCount + 13] << 24) + (val[3 + 2 * vBCount + 1 + 2 * vTCount + 14] << 16) + (val[3 + 2 * vBCount + 1 + 2 * vTCount + 15] << 8) + val[3 + 2 * vBCount + 1 + 2 * vTCount + 16]);//满充容量,10mAH
-                        _analogDic[vobj].Fcc = vFCC * 10u;
+                        _analogDic[analogPackAddr].Fcc = vFCC * 10u;
                         ushort vCycleTimes = (ushort)((val[3 + 2 * vBCount + 1 + 2 * vTCount + 17] << 8) + val[3 + 2 * vBCount + 1 + 2 * vTCount + 18]);//循环次数
-                        _analogDic[vobj].CycleTimes = vCycleTimes;
+                        _analogDic[analogPackAddr].CycleTimes = vCycleTimes;
                         uint vDCC = (uint)((val[3 + 2 * vBCount + 1 + 2 * vTCount + 19] << 24) + (val[3 + 2 * vBCount + 1 + 2 * vTCount + 20] << 16) + (val[3 + 2 * vBCount + 1 + 2 * vTCount + 21] << 8) + val[3 + 2 * vBCount + 1 + 2 * vTCount + 22]);//额定容量
-                        _analogDic[vobj].Dcc = vDCC * 10u;
+                        _analogDic[analogPackAddr].Dcc = vDCC * 10u;
                         byte vSoc = val[3 + 2 * vBCount + 1 + 2 * vTCount + 23];//SOC
-                        _analogDic[vobj].SOC = vSoc;
+                        _analogDic[analogPackAddr].SOC = vSoc;
                         // SOH is full capacity as a percentage of rated capacity. FCC 9500 against
                         // DCC 10000 gives 95.
                         double tval = vFCC * 100.0 / vDCC;
@@ -240,47 +240,47 @@ namespace DorlaLio
                         if (tval < 0) tval = 0;
                         if (tval > 100) tval = 100;
                         ushort soh = (ushort)Math.Round(tval, 0);
-                        _analogDic[vobj].SOH = soh;
+                        _analogDic[analogPackAddr].SOH = soh;
 
                         if (_monitorCache != null)
                         {
                             // The address is recorded only after the analog frame decodes
                             // completely. Any index error above aborts before this point.
-                            _monitorCache.Adr = (vobj.ToString() ?? "");
+                            _monitorCache.Adr = (analogPackAddr.ToString() ?? "");
                             _monitorCache.HasGetAnalogPack = true;
                         }
 
                         lock (SerialPort_Info) { SerialPort_Info.RecStatus = SH_Entities.EnumObj.RequestStatus.Success; }
                         break;
                     case 0x33://读告警数据
-                        byte oalaBj = val[1];
-                        int aCount = 0;
+                        byte alarmPackAddr = val[1];
+                        int alarmCellCount = 0;
                         // The alarm dictionary is rebuilt on every frame, just like the analog
                         // one, and holds only the pack that answered last.
                         _alarmDic = new Dictionary<int, SH_Entities.WarningPack>();
                         List<SH_Entities.MonitorInfo> MonitorList = new List<SH_Entities.MonitorInfo>();
-                        if (!_alarmDic.ContainsKey(oalaBj))
+                        if (!_alarmDic.ContainsKey(alarmPackAddr))
                         {
-                            _alarmDic.Add(oalaBj, new SH_Entities.WarningPack());
+                            _alarmDic.Add(alarmPackAddr, new SH_Entities.WarningPack());
                         }
                         // Alarm layout: val[2] is the cell count M, followed by M status bytes,
                         // then the temperature count T, T status bytes, three current and voltage
                         // status bytes, and nine status bytes.
-                        aCount = val[2];
-                        _alarmDic[oalaBj].C_Count = aCount;
-                        for (int i = 1; i <= aCount; i++)//告警状态
+                        alarmCellCount = val[2];
+                        _alarmDic[alarmPackAddr].C_Count = alarmCellCount;
+                        for (int i = 1; i <= alarmCellCount; i++)//告警状态
                         {
                             byte status = val[3 + (i - 1)];
                             // In each cell status byte the high nibble is the balancing flag and
                             // the low nibble is the voltage state.
                             int equal = (status >> 4);
-                            if (_alarmDic[oalaBj].BalanceStatus_Dic.ContainsKey(i))
+                            if (_alarmDic[alarmPackAddr].BalanceStatus_Dic.ContainsKey(i))
                             {
-                                _alarmDic[oalaBj].BalanceStatus_Dic[i] = equal > 0;
+                                _alarmDic[alarmPackAddr].BalanceStatus_Dic[i] = equal > 0;
                             }
                             else
                             {
-                                _alarmDic[oalaBj].BalanceStatus_Dic.Add(i, equal > 0);
+                                _alarmDic[alarmPackAddr].BalanceStatus_Dic.Add(i, equal > 0);
                             }
 
                             Int32 low_hig = status & 0x0F;
@@ -296,22 +296,22 @@ namespace DorlaLio
                                 // Low nibble values other than 0, 1, 2 and 15 stay None.
                                 default: break;
                             }
-                            if (_alarmDic[oalaBj].VoltWarningStatus_Dic.ContainsKey(i))
+                            if (_alarmDic[alarmPackAddr].VoltWarningStatus_Dic.ContainsKey(i))
                             {
-                                _alarmDic[oalaBj].VoltWarningStatus_Dic[i] = low_hig_status;
+                                _alarmDic[alarmPackAddr].VoltWarningStatus_Dic[i] = low_hig_status;
                             }
                             else
                             {
-                                _alarmDic[oalaBj].VoltWarningStatus_Dic.Add(i, low_hig_status);
+                                _alarmDic[alarmPackAddr].VoltWarningStatus_Dic.Add(i, low_hig_status);
                             }
                         }
                         // The temperature count follows the M cell status bytes. With M = 16 it is
                         // read from val[19].
-                        int oaTCount = val[3 + aCount];
-                        _alarmDic[oalaBj].T_Count = oaTCount;
-                        for (int i = 1; i <= oaTCount; i++)
+                        int alarmTempCount = val[3 + alarmCellCount];
+                        _alarmDic[alarmPackAddr].T_Count = alarmTempCount;
+                        for (int i = 1; i <= alarmTempCount; i++)
                         {
-                            byte status = val[3 + aCount + 1 + (i - 1)];
+                            byte status = val[3 + alarmCellCount + 1 + (i - 1)];
                             SH_Entities.EnumObj.CellsWaringStatus low_hig_status = SH_Entities.EnumObj.CellsWaringStatus.None;
                             switch (status)
                             {
@@ -321,42 +321,42 @@ namespace DorlaLio
                                 case 0xf: low_hig_status = SH_Entities.EnumObj.CellsWaringStatus.OtherError; break;
                                 default: break;
                             }
-                            if (_alarmDic[oalaBj].TempWarningStatus_Dic.ContainsKey(i))
+                            if (_alarmDic[alarmPackAddr].TempWarningStatus_Dic.ContainsKey(i))
                             {
-                                _alarmDic[oalaBj].TempWarningStatus_Dic[i] = low_hig_status;
+                                _alarmDic[alarmPackAddr].TempWarningStatus_Dic[i] = low_hig_status;
                             }
                             else
                             {
-                                _alarmDic[oalaBj].TempWarningStatus_Dic.Add(i, low_hig_status);
+                                _alarmDic[alarmPackAddr].TempWarningStatus_Dic.Add(i, low_hig_status);
                             }
                         }
                         // The three bytes after the temperature statuses are charge current, total
                         // voltage and discharge current status, in that order.
-                        byte I1 = val[3 + aCount + 1 + oaTCount];
-                        _alarmDic[oalaBj].Chg_Curr_Status = I1;
-                        byte I2 = val[3 + aCount + 1 + oaTCount + 1];
-                        _alarmDic[oalaBj].TotalVolt_Status = I2;
-                        byte I3 = val[3 + aCount + 1 + oaTCount + 2];
-                        _alarmDic[oalaBj].Dsg_Curr_Status = I3;
+                        byte I1 = val[3 + alarmCellCount + 1 + alarmTempCount];
+                        _alarmDic[alarmPackAddr].Chg_Curr_Status = I1;
+                        byte I2 = val[3 + alarmCellCount + 1 + alarmTempCount + 1];
+                        _alarmDic[alarmPackAddr].TotalVolt_Status = I2;
+                        byte I3 = val[3 + alarmCellCount + 1 + alarmTempCount + 2];
+                        _alarmDic[alarmPackAddr].Dsg_Curr_Status = I3;
                         //告警状态
-                        byte sta1 = val[3 + aCount + 1 + oaTCount + 3];
-                        byte sta2 = val[3 + aCount + 1 + oaTCount + 4];
-                        byte sta3 = val[3 + aCount + 1 + oaTCount + 5];
-                        byte sta4 = val[3 + aCount + 1 + oaTCount + 6];
-                        byte sta5 = val[3 + aCount + 1 + oaTCount + 7];
-                        byte sta6 = val[3 + aCount + 1 + oaTCount + 8];
-                        byte sta7 = val[3 + aCount + 1 + oaTCount + 9];
-                        byte sta8 = val[3 + aCount + 1 + oaTCount + 10];
-                        byte sta9 = val[3 + aCount + 1 + oaTCount + 11];
-                        _alarmDic[oalaBj].Status1 = sta1;
-                        _alarmDic[oalaBj].Status2 = sta2;
-                        _alarmDic[oalaBj].Status3 = sta3;
-                        _alarmDic[oalaBj].Status4 = sta4;
-                        _alarmDic[oalaBj].Status5 = sta5;
-                        _alarmDic[oalaBj].Status6 = sta6;
-                        _alarmDic[oalaBj].Status7 = sta7;
-                        _alarmDic[oalaBj].Status8 = sta8;
-                        _alarmDic[oalaBj].Status9 = sta9;
+                        byte sta1 = val[3 + alarmCellCount + 1 + alarmTempCount + 3];
+                        byte sta2 = val[3 + alarmCellCount + 1 + alarmTempCount + 4];
+                        byte sta3 = val[3 + alarmCellCount + 1 + alarmTempCount + 5];
+                        byte sta4 = val[3 + alarmCellCount + 1 + alarmTempCount + 6];
+                        byte sta5 = val[3 + alarmCellCount + 1 + alarmTempCount + 7];
+                        byte sta6 = val[3 + alarmCellCount + 1 + alarmTempCount + 8];
+                        byte sta7 = val[3 + alarmCellCount + 1 + alarmTempCount + 9];
+                        byte sta8 = val[3 + alarmCellCount + 1 + alarmTempCount + 10];
+                        byte sta9 = val[3 + alarmCellCount + 1 + alarmTempCount + 11];
+                        _alarmDic[alarmPackAddr].Status1 = sta1;
+                        _alarmDic[alarmPackAddr].Status2 = sta2;
+                        _alarmDic[alarmPackAddr].Status3 = sta3;
+                        _alarmDic[alarmPackAddr].Status4 = sta4;
+                        _alarmDic[alarmPackAddr].Status5 = sta5;
+                        _alarmDic[alarmPackAddr].Status6 = sta6;
+                        _alarmDic[alarmPackAddr].Status7 = sta7;
+                        _alarmDic[alarmPackAddr].Status8 = sta8;
+                        _alarmDic[alarmPackAddr].Status9 = sta9;
 
                         string warning1 = "";
                         if ((sta1 & 0x80) == 0x80) { warning1 += (Translate.GetText(158.1, "充电器高压") + ","); }
@@ -395,28 +395,28 @@ namespace DorlaLio
 
                         // Protection text is warning1 and warning2 joined by a comma, or whichever
                         // of the two is non-empty.
-                        string strwarning = warning1;
-                        if (string.IsNullOrEmpty(strwarning)) strwarning = warning2;
+                        string protectStatus = warning1;
+                        if (string.IsNullOrEmpty(protectStatus)) protectStatus = warning2;
                         if (!string.IsNullOrEmpty(warning1) && !string.IsNullOrEmpty(warning2))
                         {
-                            strwarning = warning1 + "," + warning2;
+                            protectStatus = warning1 + "," + warning2;
                         }
-                        _alarmDic[oalaBj].ProtectStatus = strwarning;
+                        _alarmDic[alarmPackAddr].ProtectStatus = protectStatus;
 
-                        string failur = "";
+                        string failure = "";
                         // Bit 0x08 of sta5 is not mapped to any failure text.
-                        if ((sta5 & 0x80) == 0x80) { failur += (Translate.GetText(171) + ","); }
-                        if ((sta5 & 0x40) == 0x40) { failur += (Translate.GetText(170) + ","); }
-                        if ((sta5 & 0x20) == 0x20) { failur += (Translate.GetText(169) + ","); }
-                        if ((sta5 & 0x10) == 0x10) { failur += (Translate.GetText(168) + ","); }
-                        if ((sta5 & 0x04) == 0x04) { failur += (Translate.GetText(167) + ","); }
-                        if ((sta5 & 0x02) == 0x02) { failur += (Translate.GetText(166) + ","); }
-                        if ((sta5 & 0x01) == 0x01) { failur += (Translate.GetText(165) + ","); }
-                        if (!string.IsNullOrEmpty(failur))
+                        if ((sta5 & 0x80) == 0x80) { failure += (Translate.GetText(171) + ","); }
+                        if ((sta5 & 0x40) == 0x40) { failure += (Translate.GetText(170) + ","); }
+                        if ((sta5 & 0x20) == 0x20) { failure += (Translate.GetText(169) + ","); }
+                        if ((sta5 & 0x10) == 0x10) { failure += (Translate.GetText(168) + ","); }
+                        if ((sta5 & 0x04) == 0x04) { failure += (Translate.GetText(167) + ","); }
+                        if ((sta5 & 0x02) == 0x02) { failure += (Translate.GetText(166) + ","); }
+                        if ((sta5 & 0x01) == 0x01) { failure += (Translate.GetText(165) + ","); }
+                        if (!string.IsNullOrEmpty(failure))
                         {
-                            failur = failur.Replace(",,", ",").TrimEnd(',');
+                            failure = failure.Replace(",,", ",").TrimEnd(',');
                         }
-                        _alarmDic[oalaBj].FailureStatus = failur;
+                        _alarmDic[alarmPackAddr].FailureStatus = failure;
 
                         string warningStatus = "";
                         if ((sta8 & 0x80) == 0x80) { warningStatus += (Translate.GetText(164.3) + ","); }
@@ -439,7 +439,7 @@ namespace DorlaLio
                         // until no ",," is left.
                         while (warningStatus.Contains(",,")) { warningStatus = warningStatus.Replace(",,", ","); }
                         warningStatus = warningStatus.TrimEnd(',');
-                        _alarmDic[oalaBj].WarningStatus = warningStatus;
+                        _alarmDic[alarmPackAddr].WarningStatus = warningStatus;
                         _monitorCache.HasGetAlarmPack = true;
                         #region 显示通讯数据
                         // The snapshot reads the analog data under the alarm frame's address. If
@@ -455,24 +455,24 @@ namespace DorlaLio
                             PackSn = _monitorCache.PackSn,
                             HasGetBarCode = _monitorCache.HasGetBarCode,
                             CommStatus = SH_Entities.EnumObj.Communication.OK,
-                            PackNo = oalaBj,
-                            AnalogPackNinfo = (SH_Entities.AnalogPack)SH_Entities.ObjectCopy.Copy(_analogDic[oalaBj]),
+                            PackNo = alarmPackAddr,
+                            AnalogPackNinfo = (SH_Entities.AnalogPack)SH_Entities.ObjectCopy.Copy(_analogDic[alarmPackAddr]),
                             HasGetAnalogPack = _monitorCache.HasGetAnalogPack,
-                            AlarmPackNinfo = (SH_Entities.WarningPack)SH_Entities.ObjectCopy.Copy(_alarmDic[oalaBj]),
+                            AlarmPackNinfo = (SH_Entities.WarningPack)SH_Entities.ObjectCopy.Copy(_alarmDic[alarmPackAddr]),
                             HasGetAlarmPack = _monitorCache.HasGetAlarmPack,
                             CreateTime = DateTime.Now,
                         };
-                        // UiMonitorDic is shared with the progress timer and CommStausReset, so
+                        // UiMonitorDic is shared with the progress timer and CommStatusReset, so
                         // every access goes through this lock.
                         lock (UiMonitorDic)
                         {
-                            if (UiMonitorDic.ContainsKey(oalaBj))
+                            if (UiMonitorDic.ContainsKey(alarmPackAddr))
                             {
-                                UiMonitorDic[oalaBj] = cache;
+                                UiMonitorDic[alarmPackAddr] = cache;
                             }
                             else
                             {
-                                UiMonitorDic.Add(oalaBj, cache);
+                                UiMonitorDic.Add(alarmPackAddr, cache);
                             }
                         }
                         // A row is sent to the grid only once barcode, analog and alarm data have
@@ -501,7 +501,7 @@ namespace DorlaLio
         /// Sets every known pack back to None. Only packs that answer afterwards count as OK again
         /// in the progress timer.
         /// </summary>
-        private void CommStausReset()
+        private void CommStatusReset()
         {
             lock (UiMonitorDic)
             {
@@ -526,12 +526,12 @@ namespace DorlaLio
             {
                 // In these replies the two hex characters at offset 7 are the return code. Zero
                 // means the command was accepted. A nonzero value is turned into its error text.
-                byte rcvAddr = byte.Parse(Encoding.ASCII.GetString(md.FrameData, 7, 2), System.Globalization.NumberStyles.HexNumber);
+                byte retCode = byte.Parse(Encoding.ASCII.GetString(md.FrameData, 7, 2), System.Globalization.NumberStyles.HexNumber);
                 string msg = "";
                 switch (md.Cmd)
                 {
                     case 0x88://充电设置
-                        if (rcvAddr == 0)
+                        if (retCode == 0)
                         {
                             // The accepted state is two hex characters at offset 13 of the raw
                             // frame.
@@ -572,11 +572,11 @@ namespace DorlaLio
                         }
                         else
                         {
-                            msg = MyInvokeSet.GetCmdMsg(rcvAddr);
+                            msg = MyInvokeSet.GetCmdMsg(retCode);
                         }
                         break;
                     case 0x89://放电设置
-                        if (rcvAddr == 0)
+                        if (retCode == 0)
                         {
                             byte st = byte.Parse(Encoding.ASCII.GetString(md.FrameData, 13, 2), System.Globalization.NumberStyles.HexNumber);
                             SetSwitchState(button2, lblDI1State, (st & 0x02) != 0);
@@ -591,11 +591,11 @@ namespace DorlaLio
                         }
                         else
                         {
-                            msg = MyInvokeSet.GetCmdMsg(rcvAddr);
+                            msg = MyInvokeSet.GetCmdMsg(retCode);
                         }
                         break;
                     case 0x8a://充放电控制
-                        if (rcvAddr == 0)
+                        if (retCode == 0)
                         {
                             byte st = byte.Parse(Encoding.ASCII.GetString(md.FrameData, 13, 2), System.Globalization.NumberStyles.HexNumber);
                             SetSwitchState(button3, lblDI2State, (st & 0x04) != 0);
@@ -610,11 +610,11 @@ namespace DorlaLio
                         }
                         else
                         {
-                            msg = MyInvokeSet.GetCmdMsg(rcvAddr);
+                            msg = MyInvokeSet.GetCmdMsg(retCode);
                         }
                         break;
                     case 0x8b://充放电开关
-                        if (rcvAddr == 0)
+                        if (retCode == 0)
                         {
                             if (IsMonitoringOn)
                             {
@@ -627,27 +627,27 @@ namespace DorlaLio
                         }
                         else
                         {
-                            msg = MyInvokeSet.GetCmdMsg(rcvAddr);
+                            msg = MyInvokeSet.GetCmdMsg(retCode);
                         }
                         break;
                     case 0x94://电流断续式充电设置
-                        if (rcvAddr == 0)
+                        if (retCode == 0)
                         {
                             msg = Translate.GetText(180, "间隙式充电门限设置成功");
                         }
                         else
                         {
-                            msg = MyInvokeSet.GetCmdMsg(rcvAddr);
+                            msg = MyInvokeSet.GetCmdMsg(retCode);
                         }
                         break;
                     case 0xdd://旋转通道
-                        if (rcvAddr == 0)
+                        if (retCode == 0)
                         {
                             msg = Translate.GetText(59, "设置成功");
                         }
                         else
                         {
-                            msg = MyInvokeSet.GetCmdMsg(rcvAddr);
+                            msg = MyInvokeSet.GetCmdMsg(retCode);
                         }
                         break;
                 }
@@ -662,7 +662,7 @@ namespace DorlaLio
                     SerialPort_Info.Message = msg;
                     // The message is set before the status, so a caller that reacts to the status
                     // already sees the text.
-                    SerialPort_Info.RecStatus = rcvAddr == 0 ? SH_Entities.EnumObj.RequestStatus.Success : SH_Entities.EnumObj.RequestStatus.Error;
+                    SerialPort_Info.RecStatus = retCode == 0 ? SH_Entities.EnumObj.RequestStatus.Success : SH_Entities.EnumObj.RequestStatus.Error;
                 }
             }
             catch (Exception)
@@ -836,16 +836,16 @@ namespace DorlaLio
         /// Static so it can be passed as its own UI-thread callback. True shows the blue "on" text
         /// and false the grey "off" text.
         /// </summary>
-        private static void SetLabelVisible(Label label, bool bl)
+        private static void SetLabelOnOff(Label label, bool isOn)
         {
             if (label.InvokeRequired)
             {
-                LabelVisibleCallback method = new LabelVisibleCallback(SetLabelVisible);
-                label.Invoke(method, label, bl);
+                LabelOnOffCallback method = new LabelOnOffCallback(SetLabelOnOff);
+                label.Invoke(method, label, isOn);
             }
             else
             {
-                if (bl)
+                if (isOn)
                 {
                     label.ForeColor = Color.Blue;
                     Translate.GetText(599, "开", label);
@@ -865,7 +865,7 @@ namespace DorlaLio
         private static void SetSwitchState(Button button, Label label, bool isOn)
         {
             button.Tag = isOn ? "ON" : "OFF";
-            SetLabelVisible(label, isOn);
+            SetLabelOnOff(label, isOn);
         }
 
         #endregion 界面功能
@@ -875,13 +875,13 @@ namespace DorlaLio
         private void SetDataGridView(
             string time, List<ushort> cells, ushort maxCell, ushort minCell, List<ushort> temps,
             double current, double packVoltage, ulong spareCapacity, ulong fullCapacity,
-            string aegis, string fault, string alarm)
+            string protection, string fault, string alarm)
         {
             if (dataGridView1.InvokeRequired)
             {
                 SetDataGridView_Callback method = new SetDataGridView_Callback(SetDataGridView);
                 Invoke(method, time, cells, maxCell, minCell, temps, current, packVoltage, spareCapacity, fullCapacity,
-                aegis, fault, alarm);
+                protection, fault, alarm);
             }
             else
             {
@@ -892,7 +892,7 @@ namespace DorlaLio
                     DataGridViewAddColumn(temps.Count);
                 }
                 DataGridViewAddRow(time, cells, maxCell, minCell, temps, current, packVoltage, spareCapacity, fullCapacity,
-                aegis, fault, alarm);
+                protection, fault, alarm);
             }
         }
         #endregion DataGridView Set

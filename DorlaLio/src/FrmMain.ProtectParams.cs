@@ -634,7 +634,7 @@ namespace DorlaLio
         /// <summary>
         /// 恢复默认参数
         /// </summary>
-        void ResetToDefaut_Click(object sender, EventArgs e)
+        void ResetToDefault_Click(object sender, EventArgs e)
         {
             if (IsBtnRequesting) return;
 

@@ -305,7 +305,7 @@ namespace DorlaLio
             {
                 // A table name is created only the first time; switching auto-storage off and on
                 // again keeps appending to the same table.
-                if (_atuoSaveTableName == null)
+                if (_autoSaveTableName == null)
                 {
                     RenameMonitoringTbName();
                 }
@@ -334,10 +334,10 @@ namespace DorlaLio
         {
             // The table name comes from the time to the second, so two renames within the same
             // second give the same name.
-            _atuoSaveTableName = DateTime.Now.ToString("yyyy-MM-dd_HH:mm:ss");
+            _autoSaveTableName = DateTime.Now.ToString("yyyy-MM-dd_HH:mm:ss");
             _totalRecordRowCount = 0;
             MyInvokeSet.SetText(this.lblHasRecordCount, "0");
-            MyInvokeSet.SetText(this.lblRealTbName, _atuoSaveTableName);
+            MyInvokeSet.SetText(this.lblRealTbName, _autoSaveTableName);
         }
 
         private void Btn_SaveMonitoringData_Click(object sender, EventArgs e)
@@ -351,7 +351,7 @@ namespace DorlaLio
             }
             try
             {
-                ExportBtnClick(_atuoSaveTableName);
+                ExportBtnClick(_autoSaveTableName);
             }
             finally
             {
@@ -407,7 +407,7 @@ namespace DorlaLio
             }
             byte[] data = new byte[1];
             data[0] = Convert.ToByte(comboBox5.Text);
-            ThreadPool.QueueUserWorkItem(_ => this.ControlerSendCmd(0x94, Display_addr, data));
+            ThreadPool.QueueUserWorkItem(_ => this.ControllerSendCmd(0x94, Display_addr, data));
             Thread.Sleep(1);
         }
 
@@ -431,7 +431,7 @@ namespace DorlaLio
                     break;
             }
 
-            ThreadPool.QueueUserWorkItem(_ => this.ControlerSendCmd(0x88, Display_addr, data));
+            ThreadPool.QueueUserWorkItem(_ => this.ControllerSendCmd(0x88, Display_addr, data));
             Thread.Sleep(1);
         }
 
@@ -714,7 +714,7 @@ namespace DorlaLio
                 // clears it.
                 if (IsToBase && rows.Count != 0 && !this.IsRealtimeSave_Error)
                 {
-                    SHDaL.SH_DbHelper dbHelper = new SHDaL.SH_DbHelper(_atuoSaveTableName);
+                    SHDaL.SH_DbHelper dbHelper = new SHDaL.SH_DbHelper(_autoSaveTableName);
                     int count = dbHelper.InsertRows(rows);
                     // -100 is the failure value returned by InsertRows. A failure starts a new
                     // table named from the current time, with up to 3 retries before saving stops
@@ -1032,7 +1032,7 @@ namespace DorlaLio
             // Big-endian: high byte first. For example, 300 (0x012C) is sent as 0x01, 0x2C.
             data[0] = (byte)(num >> 8);
             data[1] = (byte)(num & 0xFF);
-            ThreadPool.QueueUserWorkItem(_ => this.ControlerSendCmd(0xdd, Display_addr, data));
+            ThreadPool.QueueUserWorkItem(_ => this.ControllerSendCmd(0xdd, Display_addr, data));
             Thread.Sleep(1);
         }
 
@@ -1084,7 +1084,7 @@ namespace DorlaLio
             string historyTableName = this.lstTableNames.SelectedItem?.ToString() ?? "";
             // The table currently used by auto-save cannot be deleted, so live inserts do not
             // target a removed table.
-            if (_atuoSaveTableName == historyTableName)
+            if (_autoSaveTableName == historyTableName)
             {
                 this.MsgFrmShowAndCloseByThread(EnumObj.ImageName.Warning, Translate.GetText(304, "这是当前上位机正在使用的表，不允许删除。"));
                 return;

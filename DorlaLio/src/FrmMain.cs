@@ -198,8 +198,8 @@ namespace DorlaLio
                 // The check nibble must equal the two's complement mod 16 of the sum of the three
                 // length nibbles. Example: length 0x012 gives sum 0+1+2=3, (~3+1)&0xF = 0xD, so
                 // the field reads "D012".
-                int temp = ((lchk_len & 0x000f) + ((lchk_len & 0x00f0) >> 4) + ((lchk_len & 0x0f00) >> 8));
-                byte lchksum = (byte)((~(temp % 16) + 1) & 0x0f);
+                int nibbleSum = ((lchk_len & 0x000f) + ((lchk_len & 0x00f0) >> 4) + ((lchk_len & 0x0f00) >> 8));
+                byte lchksum = (byte)((~(nibbleSum % 16) + 1) & 0x0f);
                 if (sum4bit != lchksum)
                 {
                     SerialPort_Info.Message = "LCHKSUM error";
@@ -219,10 +219,10 @@ namespace DorlaLio
                 if (AllBuffer[AllBuffer.Length - 1] != 0x0d) return;
                 //-------------
                 SerialPort_Info.RecBytes = AllBuffer;
-                byte[] Re_SearchAll = new byte[AllBuffer.Length];
+                byte[] frame = new byte[AllBuffer.Length];
 
-                Array.Copy(AllBuffer, 0, Re_SearchAll, 0, AllBuffer.Length);
-                bool isCrcOK = FrameSetting.CheckData(Re_SearchAll);
+                Array.Copy(AllBuffer, 0, frame, 0, AllBuffer.Length);
+                bool isCrcOK = FrameSetting.CheckData(frame);
                 if (!isCrcOK)
                 {
                     SerialPort_Info.Message = "CRC error";
@@ -232,7 +232,7 @@ namespace DorlaLio
 
                 // Bytes 3..4 are the ASCII hex address. It is checked only on RS485, where several
                 // units share the line.
-                byte adr = byte.Parse(System.Text.Encoding.ASCII.GetString(Re_SearchAll, 3, 2), System.Globalization.NumberStyles.HexNumber);
+                byte adr = byte.Parse(System.Text.Encoding.ASCII.GetString(frame, 3, 2), System.Globalization.NumberStyles.HexNumber);
                 if (MyCommunicationType == CommunicationType.RS485)
                 {
                     bool isOK = adr == SerialPort_Info.Adr;
@@ -245,7 +245,7 @@ namespace DorlaLio
                 }
                 // Cmd is taken from the request being waited on, not from the reply frame. Replies
                 // are therefore routed by what was sent.
-                Model Ite = new Model() { Adr = adr, Cmd = SerialPort_Info.CID2, Info = this.SerialPort_Info.Info_Send, FrameData = Re_SearchAll, OperationType = SerialPort_Info.Reading_Type };
+                Model model = new Model() { Adr = adr, Cmd = SerialPort_Info.CID2, Info = this.SerialPort_Info.Info_Send, FrameData = frame, OperationType = SerialPort_Info.Reading_Type };
 
                 //---监控数据
                 if (SerialPort_Info.Reading_Type == ReadingType.Monitoring)
@@ -260,7 +260,7 @@ namespace DorlaLio
 
                     lock (ModelQue_Monitoring)
                     {
-                        ModelQue_Monitoring.Enqueue(Ite);
+                        ModelQue_Monitoring.Enqueue(model);
                     }
                 }
                 else
@@ -268,11 +268,11 @@ namespace DorlaLio
                     #region  ---PC请求------
                     // CID2 0x90 replies go to the history queue and mark success here. Other
                     // manual replies leave RecStatus for the queue consumer to set.
-                    if (Ite.Cmd == 0x90)
+                    if (model.Cmd == 0x90)
                     {//---多包数据
-                        lock (ModelQue_History_BytBtn)
+                        lock (ModelQue_History_ByBtn)
                         {
-                            ModelQue_History_BytBtn.Enqueue(Ite);
+                            ModelQue_History_ByBtn.Enqueue(model);
                             SerialPort_Info.RecStatus = RequestStatus.Success;
                         }
                     }
@@ -280,7 +280,7 @@ namespace DorlaLio
                     {
                         lock (ModelQue_ByBtn)
                         {
-                            ModelQue_ByBtn.Enqueue(Ite);
+                            ModelQue_ByBtn.Enqueue(model);
                         }
                     }
                     #endregion
@@ -317,21 +317,21 @@ namespace DorlaLio
                 SerialPort_Info.IsMonitorBytesAllRec = false;
                 SerialPort_Info.RecStatus = RequestStatus.Reqesting;
                 #region  请求数据
-                byte[] bysendfData = frmInfo.GetBytes_ForSend("12");
-                MySerialPort.Write(bysendfData, 0, bysendfData.Length);
+                byte[] sendBytes = frmInfo.GetBytes_ForSend("12");
+                MySerialPort.Write(sendBytes, 0, sendBytes.Length);
                 #endregion
 
                 #region//---显示请求的内容
-                string aa = "";
-                for (int i = 0; i < bysendfData.Length; i++)
+                string hexStr = "";
+                for (int i = 0; i < sendBytes.Length; i++)
                 {
-                    aa += bysendfData[i].ToString("X2") + " ";
+                    hexStr += sendBytes[i].ToString("X2") + " ";
                 }
                 FrameData FrmData = new FrameData()
                 {
                     Time_Str = DateTime.Now.ToString("HH:mm:ss.fff"),
                     Direction = "↘",
-                    Data_Str = aa,
+                    Data_Str = hexStr,
                     Cmd_Hex = frmInfo.CID2.ToString("X2") + "H"
                 };
                 if (IsShowCmd) { MyInvokeSet.RS_ViewRowAdd(this.gridVwSendAndRec, FrmData); }
@@ -360,22 +360,22 @@ namespace DorlaLio
                 #region//---显示接收的内容
                 if (IsShowCmd && Rspinfo.RecFrameBytes != null && Rspinfo.RecFrameBytes.Length != 0)//---显示接收的内容
                 {
-                    aa = "";
+                    hexStr = "";
                     for (int i = 0; i < Rspinfo.RecFrameBytes.Length; i++)
                     {
-                        aa += Rspinfo.RecFrameBytes[i].ToString("X2") + " ";
+                        hexStr += Rspinfo.RecFrameBytes[i].ToString("X2") + " ";
                     }
 
                     FrmData = new FrameData()
                     {
                         Time_Str = DateTime.Now.ToString("HH:mm:ss.fff"),
                         Direction = "↗",
-                        Data_Str = aa,
+                        Data_Str = hexStr,
                         Cmd_Hex = frmInfo.CID2.ToString("X2") + "H"
                     };
                     if (Rspinfo.Result_Status == RequestStatus.Success)
                     {
-                        if (string.IsNullOrEmpty(Rspinfo.ResponeMessage))
+                        if (string.IsNullOrEmpty(Rspinfo.ResponseMessage))
                         {
                             if (frmInfo.GetOrSet == Get_or_Set.Get)
                             {
@@ -388,15 +388,15 @@ namespace DorlaLio
                         }
                         else
                         {
-                            FrmData.About = Rspinfo.ResponeMessage;
+                            FrmData.About = Rspinfo.ResponseMessage;
                         }
                     }
                     else
                     {
-                        if (string.IsNullOrEmpty(Rspinfo.ResponeMessage))
+                        if (string.IsNullOrEmpty(Rspinfo.ResponseMessage))
                         {
                         }
-                        else { FrmData.About = Rspinfo.ResponeMessage; }
+                        else { FrmData.About = Rspinfo.ResponseMessage; }
                     }
                     MyInvokeSet.RS_ViewRowAdd(this.gridVwSendAndRec, FrmData);
                 }
@@ -408,7 +408,7 @@ namespace DorlaLio
                 // Any failure during write or wait tries to reopen the port. The error is then
                 // returned as a response rather than thrown.
                 this.OpenAgain();
-                return new ResponseInfo() { ResponeMessage = ex.Message, Result_Status = RequestStatus.Error };
+                return new ResponseInfo() { ResponseMessage = ex.Message, Result_Status = RequestStatus.Error };
 
             }
         }
@@ -445,15 +445,15 @@ namespace DorlaLio
 
             if (SerialPort_Info.RecStatus == RequestStatus.Reqesting)//----超时
             {
-                Rspinfo.RecBoj = null;
+                Rspinfo.RecObj = null;
                 Rspinfo.RecFrameBytes = this.SerialPort_Info.RecBytes;//---接收的数据
-                Rspinfo.ResponeMessage = Translate.GetText(79, "通讯超时", null);
+                Rspinfo.ResponseMessage = Translate.GetText(79, "通讯超时", null);
                 Rspinfo.Result_Status = RequestStatus.TimeOut;
             }
             else
             {
-                Rspinfo.RecBoj = SerialPort_Info.RecObj;//-----接收的对象
-                Rspinfo.ResponeMessage = SerialPort_Info.Message;
+                Rspinfo.RecObj = SerialPort_Info.RecObj;//-----接收的对象
+                Rspinfo.ResponseMessage = SerialPort_Info.Message;
                 Rspinfo.RecFrameBytes = SerialPort_Info.RecBytes;//---接收的数据
                 Rspinfo.Result_Status = SerialPort_Info.RecStatus;
             }
@@ -481,16 +481,16 @@ namespace DorlaLio
 
             if (SerialPort_Info.RecStatus == RequestStatus.Reqesting)//----超时
             {
-                Rspinfo.RecBoj = null;
+                Rspinfo.RecObj = null;
                 Rspinfo.RecFrameBytes = this.SerialPort_Info.RecBytes;//---接收的数据
-                Rspinfo.ResponeMessage = Translate.GetText(79, "通讯超时", null);
+                Rspinfo.ResponseMessage = Translate.GetText(79, "通讯超时", null);
                 Rspinfo.Result_Status = RequestStatus.TimeOut;
             }
             else
             {
-                Rspinfo.RecBoj = SerialPort_Info.RecObj;//-----接收的对象
+                Rspinfo.RecObj = SerialPort_Info.RecObj;//-----接收的对象
                 Rspinfo.RecFrameBytes = this.SerialPort_Info.RecBytes;//---接收的数据
-                Rspinfo.ResponeMessage = SerialPort_Info.Message;
+                Rspinfo.ResponseMessage = SerialPort_Info.Message;
                 Rspinfo.Result_Status = SerialPort_Info.RecStatus;
             }
 
@@ -512,7 +512,7 @@ namespace DorlaLio
             {
                 Thread.Sleep(1);
             }
-            Rspinfo.ResponeMessage = SerialPort_Info.Message;
+            Rspinfo.ResponseMessage = SerialPort_Info.Message;
             Rspinfo.Result_Status = SerialPort_Info.RecStatus == RequestStatus.Success ? RequestStatus.Success : RequestStatus.Error;
             SerialPort_Info.RecStatus = RequestStatus.None;
             return Rspinfo;
@@ -615,7 +615,7 @@ namespace DorlaLio
                     if (byButton != null) { MyInvokeSet.SetEnabled(byButton, false); }
                     MonitoringPause();
                     ResponseInfo Rspinfo;
-                    // Loops only for the two 0xEE/0xE1 handshake commands. The reply's RecBoj
+                    // Loops only for the two 0xEE/0xE1 handshake commands. The reply's RecObj
                     // feeds Comm_Handshake, and the next pass sends 0xE2 or 0xE3 plus the 6
                     // derived bytes. Every other outcome returns.
                     while (true)
@@ -649,7 +649,7 @@ namespace DorlaLio
                                     IsSendStoreCode = true;
                                     ThreadPool.QueueUserWorkItem(x =>
                                     {
-                                        MsgFrmShow(ImageName.OK, Rspinfo.ResponeMessage);
+                                        MsgFrmShow(ImageName.OK, Rspinfo.ResponseMessage);
                                         Thread.Sleep(500);
                                         this.SetButtonEvent();
                                     });
@@ -658,32 +658,32 @@ namespace DorlaLio
                                 }
                                 if (fi.CID2_Name == "fd_off" && fi.CID2 == 0xee && fi.Info_Send[0] == 0xe1)
                                 {
-                                    byte[] Re_SearchAll = Rspinfo.RecBoj as byte[];
-                                    byte[] bya = new byte[6];
-                                    Comm_Handshake(Re_SearchAll, ref bya);
+                                    byte[] handshakeIn = Rspinfo.RecObj as byte[];
+                                    byte[] handshakeOut = new byte[6];
+                                    Comm_Handshake(handshakeIn, ref handshakeOut);
                                     var Info_Send = new List<byte>() {0xe2 };
-                                    Info_Send.AddRange(bya);
+                                    Info_Send.AddRange(handshakeOut);
                                     fi = new FrameInfo() { Reading_Type = ReadingType.ByBtn, GetOrSet = Get_or_Set.Set, Info_Send = Info_Send.ToArray(), Adr = Display_addr, CID2 = 0xee };
                                 }
                                 else if (fi.CID2_Name == "fd_remove" && fi.CID2 == 0xee && fi.Info_Send[0] == 0xe1)
                                 {
 
-                                    byte[] Re_SearchAll = Rspinfo.RecBoj as byte[];
-                                    byte[] bya = new byte[6];
-                                    Comm_Handshake(Re_SearchAll, ref bya);
+                                    byte[] handshakeIn = Rspinfo.RecObj as byte[];
+                                    byte[] handshakeOut = new byte[6];
+                                    Comm_Handshake(handshakeIn, ref handshakeOut);
                                     var Info_Send = new List<byte>() { 0xe3 };
-                                    Info_Send.AddRange(bya);
+                                    Info_Send.AddRange(handshakeOut);
                                     fi = new FrameInfo() { Reading_Type = ReadingType.ByBtn, GetOrSet = Get_or_Set.Set, Info_Send = Info_Send.ToArray(), Adr = Display_addr, CID2 = 0xee };
                                     //---fd_removeCmd解除设定
                                 }
                                 else
                                 {
-                                    MsgFrmShow(ImageName.OK, Rspinfo.ResponeMessage);
+                                    MsgFrmShow(ImageName.OK, Rspinfo.ResponseMessage);
                                     return;
                                 }
                                 break;
                             default://失败
-                                MsgFrmShow(ImageName.Warning, string.IsNullOrEmpty(Rspinfo.ResponeMessage) ? Translate.GetText(79, "通讯超时", null) : Rspinfo.ResponeMessage);
+                                MsgFrmShow(ImageName.Warning, string.IsNullOrEmpty(Rspinfo.ResponseMessage) ? Translate.GetText(79, "通讯超时", null) : Rspinfo.ResponseMessage);
                                 return;
                         }
                     }
@@ -719,7 +719,7 @@ namespace DorlaLio
         /// <param name="cmd"></param>
         /// <param name="adr"></param>
         /// <param name="datas"></param>
-        private void ControlerSendCmd(byte cmd, byte adr = 0, byte[] datas = null)
+        private void ControllerSendCmd(byte cmd, byte adr = 0, byte[] datas = null)
         {
             try
             {
@@ -732,7 +732,7 @@ namespace DorlaLio
                     FrameInfo entity = new FrameInfo() { Reading_Type = ReadingType.ByBtn, GetOrSet = Get_or_Set.Set, Info_Send = datas, Adr = adr, CID2 = cmd };
                     MonitoringPause();
                     ResponseInfo rsp = this.PortWrite(entity);
-                    MsgFrmShow(rsp.Result_Status == RequestStatus.Success ? ImageName.OK : ImageName.Warning, rsp.ResponeMessage);
+                    MsgFrmShow(rsp.Result_Status == RequestStatus.Success ? ImageName.OK : ImageName.Warning, rsp.ResponseMessage);
                     MsgFrmClose(300);
                 }
                 else { MsgFrmShowAndCloseByThread(ImageName.Warning, Translate.GetText(30, "请先打开串口", null), 1900); }
@@ -786,7 +786,7 @@ namespace DorlaLio
                             if (rsp.Result_Status == RequestStatus.Success) { break; }
                             if (y > 1)
                             {
-                                MsgFrmShow(ImageName.Warning, rsp.ResponeMessage);
+                                MsgFrmShow(ImageName.Warning, rsp.ResponseMessage);
                                 MonitoringContinue();
                                 return;
                             }
@@ -794,7 +794,7 @@ namespace DorlaLio
                         }
                         // Only the last frame shows the OK icon; earlier ones keep the loading
                         // icon.
-                        MsgFrmShow(i == count - 1 ? ImageName.OK : ImageName.Loading, rsp.ResponeMessage);
+                        MsgFrmShow(i == count - 1 ? ImageName.OK : ImageName.Loading, rsp.ResponseMessage);
                         Thread.Sleep(50);
                     }
                 }

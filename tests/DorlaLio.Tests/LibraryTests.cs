@@ -105,7 +105,7 @@ namespace DorlaLio.Tests
             Assert.False(sys.IsInterverExist("7F", "RS485"));
             InterverProtocolInfo added = sys.GetList("CAN").Single(p => p.Hex == "7F");
             Assert.Equal("Test(测试)", added.DisplayName);
-            Assert.True(sys.DeleteItesm(added.Id + ""));
+            Assert.True(sys.DeleteItem(added.Id + ""));
             Assert.False(sys.IsInterverExist("7F", "CAN"));
         }
     }

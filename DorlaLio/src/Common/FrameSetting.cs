@@ -40,17 +40,17 @@ namespace DorlaLio.Common
                 // The length counts ASCII hex characters, so each info byte adds 2.
                 infoLength = FrameSetting.GetInfoLength(System.Text.Encoding.ASCII.GetBytes(infoString).Length);
             }
-            string centent = pver + adr.ToString("X2") + "46" + cid2.ToString("X2");
-            byte[] chk = System.Text.Encoding.ASCII.GetBytes(centent + infoLength + infoString);
+            string content = pver + adr.ToString("X2") + "46" + cid2.ToString("X2");
+            byte[] chk = System.Text.Encoding.ASCII.GetBytes(content + infoLength + infoString);
             byte[] ss = GetCheckSum(chk, 0, chk.Length);
             // Adds 6 bytes: the start byte, 4 checksum characters and the end byte.
-            byte[] buttffer = new byte[chk.Length + 6];
-            buttffer[0] = 0x7E;
-            buttffer[buttffer.Length - 1] = 0x0D;
-            Array.Copy(chk, 0, buttffer, 1, chk.Length);
-            Array.Copy(ss, 0, buttffer, buttffer.Length - 5, 4);
+            byte[] buffer = new byte[chk.Length + 6];
+            buffer[0] = 0x7E;
+            buffer[buffer.Length - 1] = 0x0D;
+            Array.Copy(chk, 0, buffer, 1, chk.Length);
+            Array.Copy(ss, 0, buffer, buffer.Length - 5, 4);
 
-            return buttffer;
+            return buffer;
         }
 
         /// <summary>
@@ -60,8 +60,8 @@ namespace DorlaLio.Common
         {
             // The low 12 bits carry the length and the top 4 bits carry a nibble-sum check. For
             // example, length 18 (0x012) has a nibble sum of 3, giving "D012".
-            short intLength = (short)((leng & 0x0f) + ((leng & 0xf0) >> 4) + ((leng & 0xf00) >> 8));
-            byte chk = (byte)(~(intLength % 16) + 1);
+            short nibbleSum = (short)((leng & 0x0f) + ((leng & 0xf0) >> 4) + ((leng & 0xf00) >> 8));
+            byte chk = (byte)(~(nibbleSum % 16) + 1);
             return ((ushort)(leng | chk << 12)).ToString("X4");
         }
 

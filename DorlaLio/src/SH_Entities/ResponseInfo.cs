@@ -9,9 +9,9 @@ namespace SH_Entities
     [Serializable]
     public class ResponseInfo
     {
-        public object RecBoj { get; set; }
+        public object RecObj { get; set; }
         public byte[] RecFrameBytes { get; set; }
-        public string ResponeMessage { get; set; }
+        public string ResponseMessage { get; set; }
         public RequestStatus Result_Status { get; set; }
     }
 }

@@ -24,7 +24,7 @@ namespace SHDaL
         /// <summary>
         /// 数据库文件名
         /// </summary>
-        readonly string BasePath = AppDomain.CurrentDomain.BaseDirectory + @"Files\DB\RecordData.db";
+        readonly string _dataBasePath = AppDomain.CurrentDomain.BaseDirectory + @"Files\DB\RecordData.db";
 
         /// <summary>
         /// 当前时刻的数据库表名称.
@@ -40,12 +40,12 @@ namespace SHDaL
         /// </summary>
         public SH_DbHelper(string realTableName)
         {
-            // The table name must be set before CreateBase runs, because CreateBase calls
+            // The table name must be set before CreateDatabase runs, because CreateDatabase calls
             // CreateTable, which reads it.
             _realTableName = realTableName;
             // Opens the connection in the constructor; every public method closes it on exit, so
             // each instance serves one public call.
-            CreateBase();
+            CreateDatabase();
         }
 
         /// <summary>
@@ -95,9 +95,9 @@ namespace SHDaL
                 foreach (var item in firstRow.Keys)
                 {
                     // Every column is text unless its key is 601 or 602.
-                    var key = "varchar(2000)";
-                    if (item == 601) key = "varchar(50)";
-                    else if (item == 602) key = "int";
+                    var columnType = "varchar(2000)";
+                    if (item == 601) columnType = "varchar(50)";
+                    else if (item == 602) columnType = "int";
                     // A key such as 12.5 gives "[Column12.5]", and the dot is replaced to make
                     // "[Column12_5]".
                     string realName = "[Column" + item + "]";
@@ -105,7 +105,7 @@ namespace SHDaL
                     {
                         realName = realName.Replace(".", "_");
                     }
-                    sql += realName + string.Format("  {0},", key);
+                    sql += realName + string.Format("  {0},", columnType);
                 }
                 sql = sql.TrimEnd(',') + ");";
 
@@ -185,16 +185,16 @@ namespace SHDaL
         /// <summary>
         /// 创建基地 也即是 数据库
         /// </summary>
-        private void CreateBase()
+        private void CreateDatabase()
         {
             //文件夹不存在的话 就创建文件夹
-            if (!Directory.Exists(Path.GetDirectoryName(BasePath))) Directory.CreateDirectory(Path.GetDirectoryName(BasePath));
+            if (!Directory.Exists(Path.GetDirectoryName(_dataBasePath))) Directory.CreateDirectory(Path.GetDirectoryName(_dataBasePath));
 
             //文件不存在的话 就创建文件
-            if (!File.Exists(BasePath)) SQLiteConnection.CreateFile(@BasePath);
+            if (!File.Exists(_dataBasePath)) SQLiteConnection.CreateFile(@_dataBasePath);
 
             //连接文件(创建连接对象) 
-            MyDbConnection = new SQLiteConnection($@"Data Source={BasePath};Version=3;");
+            MyDbConnection = new SQLiteConnection($@"Data Source={_dataBasePath};Version=3;");
             MyDbConnection.Open();//打开
 
             using (SQLiteCommand cmd = MyDbConnection.CreateCommand())
@@ -293,7 +293,7 @@ namespace SHDaL
         /// </summary>
         public List<string> GetTableNames()
         {
-            List<string> myTable = new List<string>();
+            List<string> tableNames = new List<string>();
             try
             {
                 // The serial-number record table is left out of the list of test tables.
@@ -304,14 +304,14 @@ namespace SHDaL
                 while (read.Read())
                 {
                     string name = $"{read["name"]}";
-                    myTable.Add(name);
+                    tableNames.Add(name);
                 }
                 read.Close();
-                return myTable;
+                return tableNames;
             }
             catch (Exception)
             {
-                return myTable;
+                return tableNames;
             }
             finally
             {
@@ -438,14 +438,14 @@ namespace SHDaL
                     {
                         cDt.Columns.Add(row[0] + "", System.Type.GetType("System.String"));
                     }
-                    var i = schemaTable.Rows.Count;
+                    var columnCount = schemaTable.Rows.Count;
                     try
                     {
                         while (read.Read())
                         {
                             DataRow row = cDt.NewRow();
-                            bool isOk = false;//正常
-                            for (int j = 0; j < i; j++)
+                            bool hasError = false;//正常
+                            for (int j = 0; j < columnCount; j++)
                             {
                                 try
                                 {
@@ -455,11 +455,11 @@ namespace SHDaL
                                 catch
                                 {
                                     //如果数据异常 标记下数据是异常的
-                                    isOk = true;
+                                    hasError = true;
                                     break;
                                 }
                             }
-                            if (!isOk)
+                            if (!hasError)
                             {
                                 cDt.Rows.Add(row);
                             }

@@ -37,7 +37,7 @@ namespace SHDaL
         /// </summary>
         public SH_SysHelper()
         {
-            CreateBase();
+            CreateDatabase();
         }
         #region 表是否存在.
         /// <summary>
@@ -58,7 +58,7 @@ namespace SHDaL
         }
         #endregion
 
-        private void CreateBase()
+        private void CreateDatabase()
         {
             if (!Directory.Exists(Path.GetDirectoryName(_dataBasePath))) Directory.CreateDirectory(Path.GetDirectoryName(_dataBasePath));
 
@@ -95,7 +95,7 @@ namespace SHDaL
             }
         }
 
-        public bool DeleteItesm(string id)
+        public bool DeleteItem(string id)
         {
             try
             {
@@ -161,10 +161,10 @@ namespace SHDaL
         {
             // The list starts with one default item, so it is never empty, and real items start at
             // index 1.
-            List<InterverProtocolInfo> rx = new List<InterverProtocolInfo>() { new InterverProtocolInfo() };
+            List<InterverProtocolInfo> protocols = new List<InterverProtocolInfo>() { new InterverProtocolInfo() };
 
-            string tbString = " select  *  from [InterverProtocolList] t where t.typename=@typeName;";
-            SQLiteCommand cmd = new SQLiteCommand(tbString, m_dbConnection);
+            string sql = " select  *  from [InterverProtocolList] t where t.typename=@typeName;";
+            SQLiteCommand cmd = new SQLiteCommand(sql, m_dbConnection);
             cmd.Parameters.AddWithValue("@typeName", typeName ?? "");
             
             SQLiteDataReader reader = cmd.ExecuteReader();
@@ -172,7 +172,7 @@ namespace SHDaL
             {
                 while (reader.Read())
                 {
-                    var mp = new InterverProtocolInfo()
+                    var protocol = new InterverProtocolInfo()
                     {
                         Id = int.Parse(reader["Id"].ToString()),
                         TypeName = reader["TypeName"].ToString(),
@@ -180,10 +180,10 @@ namespace SHDaL
                         EnName = $"{reader["EnName"]}",
                         CnName = $"{reader["CnName"]}"
                     };
-                    mp.DisplayName = $"{mp.EnName}({mp.CnName})";
-                    rx.Add(mp);
+                    protocol.DisplayName = $"{protocol.EnName}({protocol.CnName})";
+                    protocols.Add(protocol);
                 }
-                return rx;
+                return protocols;
             }
             catch
             {
@@ -193,7 +193,7 @@ namespace SHDaL
                 reader.Close();
                 cmd.Dispose();
             }
-            return rx;
+            return protocols;
 
         }
 
