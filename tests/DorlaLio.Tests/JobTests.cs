@@ -507,6 +507,7 @@ namespace DorlaLio.Tests
             Assert.Equal(0, board.DiState & 0x02);
             Assert.Equal(0x05, board.Relays & 0x05);
 
+            app.Clear();
             app.Click("button7");
             app.Expect(T(59));
             Assert.Equal(1, board.Mains);
