@@ -421,8 +421,7 @@ namespace DorlaLio
 
                 // The read runs on its own thread so the form stays responsive during the 100 ms
                 // gaps and the retries.
-                Thread trHisToryGet = new Thread(o => GetHistory(from, to));
-                trHisToryGet.Start();
+                new Thread(o => GetHistory(from, to)).Start();
             }
             else
             {
@@ -459,8 +458,7 @@ namespace DorlaLio
                         break;
                     }
 
-                    byte[] info_Send;
-                    info_Send = new byte[2];
+                    byte[] info_Send = new byte[2];
 
                     info_Send[0] = (byte)((i) >> 8);
                     info_Send[1] = (byte)(i);
@@ -632,7 +630,7 @@ namespace DorlaLio
                             ///电压
 
 
-                            int cellCount = (int)info_bytes[infoIndex++];
+                            int cellCount = info_bytes[infoIndex++];
                             List<ushort> cellVolt_List = new List<ushort>();
 
                             ushort cellVoltMax = 0;
@@ -655,7 +653,7 @@ namespace DorlaLio
 
 
                             ///温度
-                            int temperatureCount = (int)info_bytes[infoIndex++];
+                            int temperatureCount = info_bytes[infoIndex++];
                             List<ushort> temperature_List = new List<ushort>();
                             for (int j = 0; j < temperatureCount; j++)
                             {

@@ -804,10 +804,10 @@ namespace DorlaLio
                                 // none matches, the combo box keeps its current selection.
                                 var item = _interverProtocolList_Can.FindLast(v => v.Id == cmd2CanProtocolIndex);
                                 if (item != null)
-                                    MyInvokeSet.SetComboxSelectedObj(CmbxCanProtocol, item ?? new InterverProtocolInfo());
+                                    MyInvokeSet.SetComboxSelectedObj(CmbxCanProtocol, item);
                                 var item2 = _interverProtocolList_Rs485.FindLast(v => v.Id == cmd2Rs485ProtocolIndex);
                                 if (item2 != null)
-                                    MyInvokeSet.SetComboxSelectedObj(CmbxInterver485Protocol, item2 ?? new InterverProtocolInfo());
+                                    MyInvokeSet.SetComboxSelectedObj(CmbxInterver485Protocol, item2);
                                 // The indexes are shown as two-digit hex with an H suffix, so 10
                                 // becomes "0AH".
                                 msg = Translate.GetText(541, "读取成功", null) + string.Format(" CAN={0},RS485={1}", cmd2CanProtocolIndex.ToString("X2") + "H", cmd2Rs485ProtocolIndex.ToString("X2") + "H");

@@ -223,7 +223,6 @@ namespace DorlaLio
         private int RealtimeTb_Error_Count = 0;
 
         private Dictionary<string, Param> ProtectParams_RangeDic = new Dictionary<string, Param>();
-        #region 自动添加
 
         private int _packSnLength = 30;
 
@@ -295,7 +294,7 @@ namespace DorlaLio
             // to 65535, the largest ushort.
             if (!ushort.TryParse(ConfigurationManager.AppSettings["HistoryMax"] ?? "", out hisMaxValue))
             {
-                hisMaxValue = 65535;
+                hisMaxValue = UInt16.MaxValue;
             }
 
             txtStoreEnd.Text = hisMaxValue.ToString() ?? "";
@@ -365,14 +364,13 @@ namespace DorlaLio
                     MonitorTimerStart(5);
                     string bsn = ConfigurationManager.AppSettings["bsn"];
                     string psn = ConfigurationManager.AppSettings["psn"];
-                    bool vis;
                     // The BMS serial controls show only when the bsn setting is exactly "B1", and
                     // the pack serial controls only when psn is exactly "P1"; any other or missing
                     // value hides them.
                     label144.Visible = textBox77.Visible = button48.Visible = btnBmsSnClear.Visible =
-                        vis = (bsn == "B1");
+                        (bsn == "B1");
 
-                    lblPackNo.Visible = txtPackSN.Visible = btnPackSn.Visible = btnPkSnClear.Visible = vis =
+                    lblPackNo.Visible = txtPackSN.Visible = btnPackSn.Visible = btnPkSnClear.Visible =
                         (psn == "P1");
 
                     InitForm();
@@ -386,8 +384,7 @@ namespace DorlaLio
                     // seventh navigation button visible. A missing Params1 setting is the normal mode.
                     if ((param1 ?? "").ToLower() == "up")
                     {
-                        Control c = ParentForm.Controls.Find("pictureBox1", true)[0];
-                        c.Visible = false;
+                        ParentForm.Controls.Find("pictureBox1", true)[0].Visible = false;
                         Control c2 = ParentForm.Controls.Find("LblToolsName", true)[0];
                         Translate.GetText(0.002, LogManager.RecordKeyAddr009,
                             c2);
@@ -625,6 +622,5 @@ namespace DorlaLio
             {
             }
         }
-        #endregion
     }
 }

@@ -58,8 +58,7 @@ namespace DorlaLio
                     }
                     else
                     {
-                        string msg = Translate.GetText(30, "请先打开串口", null); // “请先打开串口”
-                        MsgFrmShowAndCloseByThread(ImageName.Warning, msg, 1900);
+                        MsgFrmShowAndCloseByThread(ImageName.Warning, Translate.GetText(30, "请先打开串口", null), 1900);
                     }
                 }
             }
@@ -180,8 +179,7 @@ namespace DorlaLio
         /// </summary>
         private  void Polling()
         {
-            byte addr = 0;
-            addr = MonitorAddr_From;
+            byte addr = MonitorAddr_From;
             int cid2_pos = 0;
             var sendInfo = new FrameInfo
             {

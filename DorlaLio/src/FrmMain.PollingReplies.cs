@@ -61,8 +61,7 @@ namespace DorlaLio
                     }
                     else
                     {
-                        string retcMsg = MyInvokeSet.GetCmdMsg(retc);
-                        SerialPort_Info.Message = retcMsg;
+                        SerialPort_Info.Message = MyInvokeSet.GetCmdMsg(retc);
                         SerialPort_Info.RecStatus = SH_Entities.EnumObj.RequestStatus.Error;
                     }
                     return;
@@ -119,7 +118,6 @@ namespace DorlaLio
                     case 0xb0://读软件版本号
                         string verInfo = Encoding.ASCII.GetString(val).Replace("\0", "").Replace(" ", "");
                         _monitorCache.Version = (verInfo ?? "");
-                        _monitorCache.Version = _monitorCache.Version;
                         _monitorCache.HasGetVersion = true;
                         lock (SerialPort_Info) { SerialPort_Info.RecStatus = SH_Entities.EnumObj.RequestStatus.Success; }
                         break;
@@ -332,12 +330,9 @@ namespace DorlaLio
                         }
                         // The three bytes after the temperature statuses are charge current, total
                         // voltage and discharge current status, in that order.
-                        byte I1 = val[3 + alarmCellCount + 1 + alarmTempCount];
-                        _alarmDic[alarmPackAddr].Chg_Curr_Status = I1;
-                        byte I2 = val[3 + alarmCellCount + 1 + alarmTempCount + 1];
-                        _alarmDic[alarmPackAddr].TotalVolt_Status = I2;
-                        byte I3 = val[3 + alarmCellCount + 1 + alarmTempCount + 2];
-                        _alarmDic[alarmPackAddr].Dsg_Curr_Status = I3;
+                        _alarmDic[alarmPackAddr].Chg_Curr_Status = val[3 + alarmCellCount + 1 + alarmTempCount];
+                        _alarmDic[alarmPackAddr].TotalVolt_Status = val[3 + alarmCellCount + 1 + alarmTempCount + 1];
+                        _alarmDic[alarmPackAddr].Dsg_Curr_Status = val[3 + alarmCellCount + 1 + alarmTempCount + 2];
                         //告警状态
                         byte sta1 = val[3 + alarmCellCount + 1 + alarmTempCount + 3];
                         byte sta2 = val[3 + alarmCellCount + 1 + alarmTempCount + 4];
@@ -751,7 +746,7 @@ namespace DorlaLio
         {
             TimerCallback timerCallback = new TimerCallback(ProgressTimer_CallBack);
             _progressTimer = new System.Threading.Timer(timerCallback);
-            _progressTimer.Change(100, -1);
+            _progressTimer.Change(100, Timeout.Infinite);
         }
 
         private void ProgressTimer_CallBack(object obj)
@@ -825,7 +820,7 @@ namespace DorlaLio
             finally
             {
                 // Re-arms for 300 ms even after an exception, so the indicator keeps running.
-                _progressTimer.Change(300, -1);
+                _progressTimer.Change(300, Timeout.Infinite);
             }
         }
 

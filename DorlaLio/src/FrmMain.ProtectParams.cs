@@ -25,8 +25,7 @@ namespace DorlaLio
             // frame is built.
             if (!IsInputRangeOk())
             {
-                string warnStr = Translate.GetText(651.8, "输入的范围有误");
-                MsgFrmShowAndCloseByThread(ImageName.Warning, warnStr);
+                MsgFrmShowAndCloseByThread(ImageName.Warning, Translate.GetText(651.8, "输入的范围有误"));
                 MyInvokeSet.FormActivate(this);
                 return;
             }

@@ -45,8 +45,7 @@ namespace DorlaLio
             {
                 // Re-enters on the UI thread when called from a worker, since the list box may
                 // only be touched there.
-                GetTableNames_CallBack call_back = new GetTableNames_CallBack(GetTableNames);
-                this.tabControl1.Invoke(call_back);
+                this.tabControl1.Invoke(new GetTableNames_CallBack(GetTableNames));
             }
             else
             {
@@ -726,8 +725,7 @@ namespace DorlaLio
                 if (IsHistoryReading()) return;
                 if (this.MySerialPort.IsOpen)
                 {
-                    string txt = Translate.GetText(592, "正在执行中，请稍候...", null);
-                    MsgFrmShow(ImageName.Loading, txt);
+                    MsgFrmShow(ImageName.Loading, Translate.GetText(592, "正在执行中，请稍候...", null));
                     Thread.Sleep(200);
                     FrameInfo entity = new FrameInfo() { Reading_Type = ReadingType.ByBtn, GetOrSet = Get_or_Set.Set, Info_Send = datas, Adr = adr, CID2 = cmd };
                     MonitoringPause();
@@ -767,8 +765,7 @@ namespace DorlaLio
                 this.IsBtnRequesting = true;
                 if (this.MySerialPort.IsOpen)
                 {
-                    string txt = Translate.GetText(592, "正在执行中，请稍候...", null);
-                    MsgFrmShow(ImageName.Loading, txt);
+                    MsgFrmShow(ImageName.Loading, Translate.GetText(592, "正在执行中，请稍候...", null));
                     MonitoringPause();
                     int count = sendFmInfos.Count;
                     // Frames are sent in queue order, each tried twice with 50 ms between
@@ -800,8 +797,7 @@ namespace DorlaLio
                 }
                 else
                 {
-                    string strMsg = Translate.GetText(30, "请先打开串口", null);
-                    MsgFrmShowAndClose(ImageName.Warning, strMsg, 600);
+                    MsgFrmShowAndClose(ImageName.Warning, Translate.GetText(30, "请先打开串口", null), 600);
                 }
             }
             finally

@@ -108,8 +108,7 @@ namespace DorlaLio
         /// </summary>
         public static TranslateModel GetModel_ByKey(double key, string note = null)
         {
-            var m = MsgList.Find(t => t.Key == key);
-            return m;
+            return MsgList.Find(t => t.Key == key);
         }
 
         public static void Translate_Ui(Form atForm, Control.ControlCollection pageControls, bool isInit = true)
@@ -270,8 +269,7 @@ namespace DorlaLio
                         lver.Columns[i].Text += remainStr;
                     }
                     lver.Columns[i].Tag = msgTm.Key;
-                    Font f = lver.Font;
-                    int width = Translate.MyInvokeSet.GetWidthOfWord(lver.Columns[i].Text, f);
+                    int width = Translate.MyInvokeSet.GetWidthOfWord(lver.Columns[i].Text, lver.Font);
                     if (width < 100)
                         width = 100;
                     if (i != 0)

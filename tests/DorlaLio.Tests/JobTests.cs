@@ -19,7 +19,7 @@ using static SH_Entities.EnumObj;
 namespace DorlaLio.Tests
 {
     /// <summary>
-    /// One test a job of JOBS.md, each run as its user runs it on the one window, in the order of
+    /// One test a job of the program, each run as its user runs it on the one window, in the order of
     /// their names (they share the window, the port and the board); the rule tests follow (RuleTests.cs).
     /// </summary>
     [Collection("app")]

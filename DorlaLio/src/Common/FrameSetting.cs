@@ -17,7 +17,7 @@ namespace DorlaLio.Common
             // checksums.
             for (int i = 1; i < data.Length - 5; i++)
             {
-                sum = (int)(sum + data[i]);
+                sum = sum + data[i];
             }
             // Two's complement of the sum modulo 65536. For example, a sum of 0x0123 gives "FEDD".
             string ss = ((ushort)(~(sum % 0x10000) + 1)).ToString("X2").PadLeft(4, '0');
@@ -73,7 +73,7 @@ namespace DorlaLio.Common
             int sum = 0;
             for (int i = 0; i < length; i++)
             {
-                sum = (int)(sum + chk[i + start]);
+                sum = sum + chk[i + start];
             }
             string ss = ((ushort)(~(sum % 0x10000) + 1)).ToString("X4");
             return System.Text.Encoding.ASCII.GetBytes(ss);

@@ -131,7 +131,7 @@ namespace SHDaL
                 try
                 {
                     SQLiteCommand TableSql = new SQLiteCommand(sql, MyDbConnection);
-                    int a = TableSql.ExecuteNonQuery();
+                    TableSql.ExecuteNonQuery();
                 }
                 catch
                 {
@@ -148,10 +148,9 @@ namespace SHDaL
                 // VACUUM runs in the same batch, so the file is rebuilt after every drop.
                 string sql = string.Format(@"DROP TABLE IF EXISTS [{0}];vacuum;", EscapeName(tbName));
                 SQLiteCommand TableSql = new SQLiteCommand(sql, MyDbConnection);
-                int s = TableSql.ExecuteNonQuery();
                 // Any non-negative affected count counts as success, so dropping a table that does
                 // not exist also returns true.
-                return s > -1;
+                return TableSql.ExecuteNonQuery() > -1;
             }
             catch
             {
@@ -191,7 +190,7 @@ namespace SHDaL
             if (!Directory.Exists(Path.GetDirectoryName(_dataBasePath))) Directory.CreateDirectory(Path.GetDirectoryName(_dataBasePath));
 
             //文件不存在的话 就创建文件
-            if (!File.Exists(_dataBasePath)) SQLiteConnection.CreateFile(@_dataBasePath);
+            if (!File.Exists(_dataBasePath)) SQLiteConnection.CreateFile(_dataBasePath);
 
             //连接文件(创建连接对象) 
             MyDbConnection = new SQLiteConnection($@"Data Source={_dataBasePath};Version=3;");
@@ -262,8 +261,7 @@ namespace SHDaL
                 }
 
                 SQLiteCommand TableSql = new SQLiteCommand(sql, MyDbConnection);
-                var re = TableSql.ExecuteNonQuery();
-                return re;
+                return TableSql.ExecuteNonQuery();
             }
             catch
             {
@@ -365,8 +363,7 @@ namespace SHDaL
                 TableSql.Parameters.AddWithValue("@sn", sn ?? "");
                 TableSql.Parameters.AddWithValue("@ver", ver ?? "");
                 TableSql.Parameters.AddWithValue("@time", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-                var i = TableSql.ExecuteNonQuery();
-                return i > 0;
+                return TableSql.ExecuteNonQuery() > 0;
             }
             catch
             {

@@ -62,7 +62,7 @@ namespace SHDaL
         {
             if (!Directory.Exists(Path.GetDirectoryName(_dataBasePath))) Directory.CreateDirectory(Path.GetDirectoryName(_dataBasePath));
 
-            if (!File.Exists(_dataBasePath)) SQLiteConnection.CreateFile(@_dataBasePath);
+            if (!File.Exists(_dataBasePath)) SQLiteConnection.CreateFile(_dataBasePath);
 
             // The constructor is the only caller, so the connection is always null at this point.
             if (m_dbConnection == null || m_dbConnection.State != System.Data.ConnectionState.Open)
@@ -102,9 +102,8 @@ namespace SHDaL
                 string sql = "delete from InterverProtocolList where id=@id;vacuum;";
                 SQLiteCommand TableSql = new SQLiteCommand(sql, m_dbConnection);
                 TableSql.Parameters.AddWithValue("@id", id ?? "");
-                var s = TableSql.ExecuteNonQuery();
                 // Any non-negative count counts as success, so a missing id also returns true.
-                return s > -1;
+                return TableSql.ExecuteNonQuery() > -1;
             }
             catch
             {
@@ -148,8 +147,7 @@ namespace SHDaL
                 TableSql.Parameters.AddWithValue("@hex", ipi.Hex ?? "");
                 TableSql.Parameters.AddWithValue("@cnName", ipi.CnName ?? "");
                 TableSql.Parameters.AddWithValue("@enName", ipi.EnName ?? "");
-                var i = TableSql.ExecuteNonQuery();
-                return i > 0;
+                return TableSql.ExecuteNonQuery() > 0;
             }
             catch
             {
